@@ -8,6 +8,7 @@ namespace BelviLix.Plugins.Revit
     using System.Collections.Generic;
     using System.Linq;
     using System.Windows.Media.Media3D;
+    using Space = BelviLix.Plugins.Models.Spaces.Space;
 
     /// <summary>
     /// Revit space extensions
@@ -157,7 +158,7 @@ namespace BelviLix.Plugins.Revit
         /// </summary>
         /// <param name="point"></param>
         /// <returns></returns>
-        public static XYZ ConvertFeetToMillimeters(XYZ point)
+        public static XYZ ConvertFeetToMillimeters(this XYZ point)
         {
             // Converts each coordinate from internal feet to millimetres; for example, 1 ft gives
             // 304.8 mm.
@@ -173,7 +174,7 @@ namespace BelviLix.Plugins.Revit
         /// </summary>
         /// <param name="point">Point in millimeters</param>
         /// <returns>Point in feet units</returns>
-        public static XYZ ConvertMillimetersToFeet(XYZ point)
+        public static XYZ ConvertMillimetersToFeet(this XYZ point)
         {
             // Inverse of ConvertFeetToMillimeters: 304.8 mm gives 1 ft.
             var x = UnitUtils.ConvertToInternalUnits(point.X, DisplayUnitType.DUT_MILLIMETERS);

@@ -1,20 +1,16 @@
 using Autodesk.Revit.UI;
-using BelviLix.Plugins.Common.PluginUpdater;
 using BelviLix.Plugins.Models.CustomerData;
 using BelviLix.Plugins.Models.Ventilation;
 using BelviLix.Plugins.Revit.Plugins.Dalvivia;
 using BelviLix.Plugins.UI.Dalvivia;
 using BelviLix.Plugins.UI.Dalvivia.Importing;
 using BelviLix.Plugins.UI.ProgressBar;
-using BelviLix.Plugins.UI.Serialization;
-using BelviLix.Plugins.UI.Validation;
 using Welvidor.RevitCommonUtils;
 using Ribbon = BelviLix.Plugins.Revit.Plugins.Dalvivia.Ribbon;
 
 namespace BelviLix.Plugins.Revit
 {
     using Autodesk.Revit.DB;
-    using Autodesk.Revit.DB.Analysis;
     using Autodesk.Revit.DB.ExternalService;
     using Autodesk.Revit.DB.Mechanical;
     using Autodesk.Revit.DB.Structure;
@@ -739,7 +735,7 @@ namespace BelviLix.Plugins.Revit
                                 airDeviceSerialized = ((Silencer)device).SerializeObject();
                                 break;
                             case "CoolingBeamType":
-                                airDeviceSerialized = ((ClimateBeam)device).SerializeObject();
+                                airDeviceSerialized = ((Models.Ventilation.ClimateBeam)device).SerializeObject();
                                 break;
                             default: break;
                         }
@@ -1001,7 +997,7 @@ namespace BelviLix.Plugins.Revit
 
                         if (qpdClassName == "CoolingBeamType")
                         {
-                            SetClimateBeamPipingSystems(instances, (ClimateBeam)device);
+                            SetClimateBeamPipingSystems(instances, (Models.Ventilation.ClimateBeam)device);
                         }
                     }
 
@@ -1205,7 +1201,7 @@ namespace BelviLix.Plugins.Revit
 
                         if (qpdClassName == "CoolingBeamType")
                         {
-                            SetClimateBeamPipingSystems(instances, (ClimateBeam)mainDevice);
+                            SetClimateBeamPipingSystems(instances, (Models.Ventilation.ClimateBeam)mainDevice);
                         }
                     }
 
@@ -1293,7 +1289,7 @@ namespace BelviLix.Plugins.Revit
             }
         }
 
-        public void SetClimateBeamPipingSystems(IEnumerable<Element> instances, ClimateBeam climateBeamDevice)
+        public void SetClimateBeamPipingSystems(IEnumerable<Element> instances, Models.Ventilation.ClimateBeam climateBeamDevice)
         {
             var climateBeamVariant = (ClimateBeamVariant)climateBeamDevice?.Variants[device.GetSelectedVariantIndex()];
             if (climateBeamVariant == null)

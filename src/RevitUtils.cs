@@ -113,6 +113,12 @@ namespace BelviLix.Plugins.Revit
             }
         }
 
+        /// <summary>Set element metadata: the writing twin of GetElementMetaData</summary>
+        public static void SetElementMetaData(Element element, string dataKey, string data)
+        {
+            new ElementSettings(element, CSchemaFactory.GetSchema(CSchemaFactory.SchemaId_ElementSettings)).SetValue(dataKey, data);
+        }
+
         /// <summary>
         /// Get LossMethods
         /// </summary>

@@ -23,6 +23,7 @@ using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using Document = Autodesk.Revit.DB.Document;
 using Application = Autodesk.Revit.ApplicationServices.Application;
+using PipeSystemType = Autodesk.Revit.DB.Plumbing.PipeSystemType;
 using System.Windows;
 
 namespace BelviLix.Plugins.Revit.Shunt

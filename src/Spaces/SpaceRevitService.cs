@@ -1,7 +1,6 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Structure;
-using Autodesk.Revit.DB.Structure.Loads;
 using Autodesk.Revit.UI;
 using BelviLix.Plugins.Common;
 using BelviLix.Plugins.Models;

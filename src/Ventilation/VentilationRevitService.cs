@@ -304,7 +304,7 @@ namespace BelviLix.Plugins.Revit.Ventilation
                                 serializedPdmItemData = XmlSerializeUtils.SerializeObject((Silencer)airDevice);
                                 break;
                             case ("CoolingBeamType"):
-                                serializedPdmItemData = XmlSerializeUtils.SerializeObject((ClimateBeam)airDevice);
+                                serializedPdmItemData = XmlSerializeUtils.SerializeObject((Models.Ventilation.ClimateBeam)airDevice);
                                 break;
                         }
 

@@ -1,0 +1,63 @@
+// The start: the application Revit loads, its ribbon panel and the two commands.
+namespace BelviLix.Plugins.Revit.Plugins.Dalvivia
+{
+    using System.IO;
+    using System.Reflection;
+    using Autodesk.Revit.DB;
+    using Autodesk.Revit.UI;
+    using BelviLix.Plugins.Revit.ClimateBeam;
+
+    public class DalviviaApplication : ClimateBeamRevitApplication, IExternalApplication
+    {
+        public DalviviaApplication()
+            : base("Dalvivia", Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "log4net.config"))
+        {
+            Instance = this;
+        }
+
+        /// <summary>The application Revit started; the commands run on it.</summary>
+        public static DalviviaApplication Instance { get; private set; }
+
+        public override Result OnStartup(UIControlledApplication application)
+        {
+            var result = base.OnStartup(application);
+            if (result == Result.Succeeded)
+            {
+                Ribbon.Create(this, application);
+            }
+
+            return result;
+        }
+    }
+
+    public static class Ribbon
+    {
+        public static void Create(ClimateBeamRevitApplication app, UIControlledApplication application)
+        {
+            var panel = app.CreateRibbonPanel(application);
+            var assembly = Assembly.GetExecutingAssembly();
+            app.AddPluginButtonToPanel(assembly, panel, "Insert", typeof(Insert).FullName, toolTip: "Insert a Dalvivia product");
+            app.AddPluginButtonToPanel(assembly, panel, "Design", typeof(Design).FullName, toolTip: "Design the placement of a Dalvivia product");
+        }
+    }
+
+    public class Insert : IExternalCommand
+    {
+        public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
+        {
+            DalviviaApplication.Instance.InitCommand(commandData);
+            DalviviaApplication.Instance.CommandInsert(Assembly.GetExecutingAssembly().GetName().Version);
+            return Result.Succeeded;
+        }
+    }
+
+    public class Design : IExternalCommand
+    {
+        public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
+        {
+            DalviviaApplication.Instance.InitCommand(commandData);
+            DalviviaApplication.Instance.CommandDesign(Assembly.GetExecutingAssembly().GetName().Version);
+            return Result.Succeeded;
+        }
+    }
+}

@@ -1,0 +1,8 @@
+// The plug-in's piping system kind, passed to BelviLixProjectSystem.
+namespace BelviLix.Plugins.Revit.Utils
+{
+    public enum PipeSystemType
+    {
+        Heating
+    }
+}
