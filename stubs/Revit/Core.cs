@@ -208,6 +208,7 @@ namespace Autodesk.Revit.DB
         private string typeName;
 
         public string AssemblyTypeName { get => typeName; set => Document.Set(typeName, v => typeName = v, value); }
+        public ICollection<ElementId> GetMemberIds() => members.ToList();
 
         public static AssemblyInstance Create(Document document, ICollection<ElementId> elementIds, ElementId namingCategoryId)
         {
