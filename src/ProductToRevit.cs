@@ -1381,9 +1381,8 @@ namespace BelviLix.Plugins.Revit
                 var count = 1;
                 while (found)
                 {
-                    // On the first pass this checks newRfaName, which still equals rfaName, so the
-                    // trailing-underscore rule comes from the base name.
-                    if (newRfaName.Substring(newRfaName.Length - 1) == "_")
+                    // The trailing-underscore rule comes from the base name.
+                    if (rfaName.Substring(rfaName.Length - 1) == "_")
                     {
                         // Each candidate is built from rfaName, not from the last candidate, so
                         // suffixes never pile up.
@@ -1516,11 +1515,9 @@ namespace BelviLix.Plugins.Revit
             // Math.Abs below cancels the sign. If the two temperatures are equal, deltaT is zero
             // and the division gives infinity or NaN rather than throwing.
             var deltaT = temperatureIn - temperatureOut;
-            // A fixed specific heat for water. The flow is power / (density * c * deltaT).
-            // Example: 1000 / (1000 * 4.2 * 2) ≈ 0.119. The unit that comes out depends on the
-            // units of the variant's power, density and temperatures, and the callers store the
-            // result as m³/s.
-            var heatCapacityK = 4.2;
+            // A fixed specific heat for water, in J/(kg·K). The flow is power / (density * c * deltaT):
+            // W, kg/m³ and K give m³/s, as the callers store it. Example: 1000 / (1000 * 4200 * 2) ≈ 0.000119.
+            var heatCapacityK = 4200;
             return Math.Abs(power / (density * heatCapacityK * deltaT));
 
         }

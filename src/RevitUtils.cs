@@ -167,8 +167,8 @@ namespace BelviLix.Plugins.Revit
                 while (renameRfa)
                 {
                     // The suffix is always appended to the original name, giving a four-digit
-                    // counter: "Duct" becomes "Duct_0001", then "Duct_0002".
-                    renamedRfaName = renamedRfaName.Substring(renamedRfaName.Length - 1) == "_" ? string.Format("{0}{1:0000}", rfaName, postFix) : string.Format("{0}_{1:0000}", rfaName, postFix);
+                    // counter: "Duct" becomes "Duct_0001", then "Duct_0002"; "Duct_" gets no extra underscore.
+                    renamedRfaName = rfaName.Substring(rfaName.Length - 1) == "_" ? string.Format("{0}{1:0000}", rfaName, postFix) : string.Format("{0}_{1:0000}", rfaName, postFix);
                     postFix += 1;
 
                     string rfaNameLowerCase = renamedRfaName.ToLower();

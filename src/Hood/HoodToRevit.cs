@@ -95,12 +95,13 @@ namespace BelviLix.Plugins.Revit.Hood
                         {
                             trans1.Start();
                             success = CreateFamilyInstance(ref statusMsg, location, level, out elementId, out categoryId);
-                            // A failed instance creation leaves the inner transaction uncommitted,
-                            // so disposing it rolls it back while the group is still assimilated.
-                            if (success)
+                            // A failed instance creation rolls back the inner transaction and the group.
+                            if (!success)
                             {
-                                trans1.Commit();
+                                throw new Exception(statusMsg);
                             }
+
+                            trans1.Commit();
                         }
                     }
                     else

@@ -180,8 +180,8 @@ namespace BelviLix.Plugins.Revit.Shunt
                 if (secCircuit != null)
                 {
                     shunt.SecCircuit.TempSupply = secCircuit.TempSupply;
-                    if (double.TryParse(shunt.SecCircuit.TempReturn, out var deltaT) &&
-                        double.TryParse(shunt.PrimCircuit.TempSupply, out var primSupplyT))
+                    if (double.TryParse(shunt.SecCircuit.TempReturn, NumberStyles.Float, CultureInfo.InvariantCulture, out var deltaT) &&
+                        double.TryParse(shunt.PrimCircuit.TempSupply, NumberStyles.Float, CultureInfo.InvariantCulture, out var primSupplyT))
                     {
                         // A nonzero value already in SecCircuit.TempReturn is treated as a
                         // temperature difference and subtracted from the primary supply

@@ -118,7 +118,8 @@ namespace BelviLix.Plugins.Revit.Ventilation
                             qpdManager.GetDatabaseStream(airDevice.QpdTempFileName),
                             selectedVariant.Offset,
                             selectedVariant.AirFlow,
-                            selectedVariant.SystemId).AddProduct(ref errorReason);
+                            selectedVariant.SystemId,
+                            airDevice).AddProduct(ref errorReason);
                         if (!success)
                         {
                             throw new Exception(errorReason);

@@ -15,6 +15,18 @@ namespace Autodesk.Revit.ApplicationServices
     }
 }
 
+namespace Autodesk.Revit.Attributes
+{
+    public enum TransactionMode { Manual, ReadOnly }
+
+    [AttributeUsage(AttributeTargets.Class)]
+    public class TransactionAttribute : Attribute
+    {
+        public TransactionAttribute(TransactionMode mode) { Mode = mode; }
+        public TransactionMode Mode { get; }
+    }
+}
+
 namespace Autodesk.Revit.Exceptions
 {
     public class ApplicationException : Exception

@@ -27,7 +27,7 @@ namespace BelviLix.Plugins.Models.Shunt
 
         public ControlValve CValve { get; set; } = new ControlValve();
 
-        public BalancingValve BValve { get; set; } = new BalancingValve();
+        public BalancingValve BValve { get; set; }
     }
 
     public class PipeCircuitData

@@ -3,6 +3,7 @@ namespace BelviLix.Plugins.Revit.Plugins.Dalvivia
 {
     using System.IO;
     using System.Reflection;
+    using Autodesk.Revit.Attributes;
     using Autodesk.Revit.DB;
     using Autodesk.Revit.UI;
     using BelviLix.Plugins.Revit.ClimateBeam;
@@ -41,6 +42,7 @@ namespace BelviLix.Plugins.Revit.Plugins.Dalvivia
         }
     }
 
+    [Transaction(TransactionMode.Manual)]
     public class Insert : IExternalCommand
     {
         public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
@@ -51,6 +53,7 @@ namespace BelviLix.Plugins.Revit.Plugins.Dalvivia
         }
     }
 
+    [Transaction(TransactionMode.Manual)]
     public class Design : IExternalCommand
     {
         public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
