@@ -21,39 +21,26 @@ namespace BelviLix.Plugins.Revit.Tests
         public void UpdateShuntDataTakesTemperaturesFromSystemsAndReadsASetSecondaryReturnAsDifference()
         {
             var host = new Host();
-            var ids = Systems(host);
+            var ids = Systems(host, 70.5);
             var systems = RevitSystemsService.GetHeatingCoolingSystems(host.Document);
             var service = Service(host);
             var withDelta = Shunt("SH-1", "SHUNT-A", ids, "20");
             var withoutDelta = Shunt("SH-1", "SHUNT-A", ids, "0");
-
-            service.UpdateShuntData(ref withDelta, systems, systems);
-            service.UpdateShuntData(ref withoutDelta, systems, systems);
-
-            Assert.Equal(("70", "40", "55", "50"), (withDelta.PrimCircuit.TempSupply, withDelta.PrimCircuit.TempReturn, withDelta.SecCircuit.TempSupply, withDelta.SecCircuit.TempReturn));
-            Assert.Equal(("70", "40", "55", "35"), (withoutDelta.PrimCircuit.TempSupply, withoutDelta.PrimCircuit.TempReturn, withoutDelta.SecCircuit.TempSupply, withoutDelta.SecCircuit.TempReturn));
-        }
-
-        [Fact]
-        public void UpdateShuntDataReadsFractionalTemperaturesWhateverTheUsersCulture()
-        {
-            var host = new Host();
-            var ids = Systems(host, 70.5);
-            var systems = RevitSystemsService.GetHeatingCoolingSystems(host.Document);
-            var shunt = Shunt("SH-1", "SHUNT-A", ids, "20");
             var culture = Thread.CurrentThread.CurrentCulture;
             try
             {
+                // The temperatures are invariant text whatever the user's culture.
                 Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
-                Service(host).UpdateShuntData(ref shunt, systems, systems);
+                service.UpdateShuntData(ref withDelta, systems, systems);
+                service.UpdateShuntData(ref withoutDelta, systems, systems);
             }
             finally
             {
                 Thread.CurrentThread.CurrentCulture = culture;
             }
 
-            Assert.Equal("70.5", shunt.PrimCircuit.TempSupply);
-            Assert.Equal("50.5", shunt.SecCircuit.TempReturn);
+            Assert.Equal(("70.5", "40", "55", "50.5"), (withDelta.PrimCircuit.TempSupply, withDelta.PrimCircuit.TempReturn, withDelta.SecCircuit.TempSupply, withDelta.SecCircuit.TempReturn));
+            Assert.Equal(("70.5", "40", "55", "35"), (withoutDelta.PrimCircuit.TempSupply, withoutDelta.PrimCircuit.TempReturn, withoutDelta.SecCircuit.TempSupply, withoutDelta.SecCircuit.TempReturn));
         }
 
         [Fact]
