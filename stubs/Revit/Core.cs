@@ -127,7 +127,6 @@ namespace Autodesk.Revit.DB
         public double AsDouble() => value is double d ? d : value is int i ? i : 0.0;
         public int AsInteger() => value is int i ? i : 0;
         public string AsString() => value as string;
-        public ElementId AsElementId() => value as ElementId ?? ElementId.InvalidElementId;
     }
 
     public class Location

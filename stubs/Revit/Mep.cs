@@ -73,7 +73,6 @@ namespace Autodesk.Revit.DB
         private readonly ConnectorDefinition definition;
         private double flow;
         private MEPSystem system;
-        private Connector connectedTo;
 
         internal Connector(Element owner, ConnectorDefinition definition)
         {
@@ -91,7 +90,7 @@ namespace Autodesk.Revit.DB
         public PipeSystemType PipeSystemType => definition.PipeSystemType;
         public DuctFlowConfigurationType AssignedDuctFlowConfiguration =>
             Domain == Domain.DomainHvac ? DuctFlowConfigurationType.Preset : DuctFlowConfigurationType.Calculated;
-        public bool IsConnected => connectedTo != null;
+        public bool IsConnected => false; // the stand-in routes no ducts or pipes between connectors
         public MEPSystem MEPSystem => system;
 
         public double AssignedFlow
@@ -102,7 +101,6 @@ namespace Autodesk.Revit.DB
 
         internal void SetFlow(double value) => Owner.Document.Set(flow, v => flow = v, value);
         internal void SetSystem(MEPSystem value) => Owner.Document.Set(system, v => system = v, value);
-        public void ConnectTo(Connector other) => Owner.Document.Set((connectedTo, other.connectedTo), v => (connectedTo, other.connectedTo) = v, (other, this));
     }
 
     public class ConnectorElement : Element
