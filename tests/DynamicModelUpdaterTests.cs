@@ -1,6 +1,5 @@
 using System.Linq;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Structure;
 using Xunit;
 
 namespace BelviLix.Plugins.Revit.Tests
@@ -17,9 +16,9 @@ namespace BelviLix.Plugins.Revit.Tests
             try
             {
                 updater.Register(host.Document, BuiltInCategory.OST_DuctTerminal);
-                var first = Place(host, terminal);
-                var second = Place(host, terminal);
-                Place(host, damper);
+                var first = host.NewInstance(terminal);
+                var second = host.NewInstance(terminal);
+                host.NewInstance(damper);
 
                 Assert.Equal(new[] { first.Id, second.Id }, updater.GetCollectedElements().Select(e => e.Id));
 
@@ -40,18 +39,15 @@ namespace BelviLix.Plugins.Revit.Tests
             var terminal = Symbol(host, "Terminal", BuiltInCategory.OST_DuctTerminal);
             var updater = new DynamicModelUpdater(host.UIApplication.ActiveAddInId);
             updater.Register(host.Document, BuiltInCategory.OST_DuctTerminal);
-            var before = Place(host, terminal);
+            var before = host.NewInstance(terminal);
 
             updater.UnRegister();
-            Place(host, terminal);
+            host.NewInstance(terminal);
 
             Assert.Equal(new[] { before.Id }, updater.GetCollectedElements().Select(e => e.Id));
         }
 
         private static FamilySymbol Symbol(Host host, string name, BuiltInCategory category) =>
             host.Change(() => FamilySymbol.Create(Family.Create(host.Document, name, category), name + " 1"));
-
-        private static FamilyInstance Place(Host host, FamilySymbol symbol) =>
-            host.Change(() => host.Document.Create.NewFamilyInstance(XYZ.Zero, symbol, host.Level, StructuralType.NonStructural));
     }
 }

@@ -6,9 +6,12 @@ using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Plumbing;
+using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using BelviLix.Plugins.Common;
 using BelviLix.Plugins.Models.Ventilation;
+using BelviLix.Plugins.QPD;
+using Welvidor.RevitCommonUtils;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -59,6 +62,27 @@ namespace BelviLix.Plugins.Revit.Tests
                 UIDocument.PlacementPoints.Enqueue(point);
             }
         }
+
+        // A family type as the program makes it: CFamilyCreator reading the QPD stream that QPDManager writes.
+        public FamilySymbol CreateType(string partClass, string productCode, string rfaName)
+        {
+            var device = Device(partClass, productCode);
+            QPDManager.CreateTempDatabase(ref device);
+            try
+            {
+                FamilySymbol symbol = null;
+                var settings = new CProductDataSettings { SourceQb = device.QpdMemoryStream, ProductID = device.Variants[0].ID, VariantID = device.Variants[0].ID, SizingMode = 1, RfaName = rfaName };
+                Assert.Equal(COperationResult.ResultType.Success, Change(() => new CFamilyCreator(Application, Document, "").CreateFamily(settings, null, ref symbol)).result);
+                return symbol;
+            }
+            finally
+            {
+                QPDManager.DeleteTempDatabase(device.QpdTempFileName);
+            }
+        }
+
+        public FamilyInstance NewInstance(FamilySymbol symbol) =>
+            Change(() => Document.Create.NewFamilyInstance(XYZ.Zero, symbol, Level, StructuralType.NonStructural));
 
         public List<T> All<T>() where T : Element => new FilteredElementCollector(Document).OfClass(typeof(T)).Cast<T>().ToList();
 

@@ -2,7 +2,6 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.ExternalService;
 using Autodesk.Revit.DB.Structure;
-using BelviLix.Plugins.QPD;
 using Welvidor.RevitCommonUtils;
 using Xunit;
 
@@ -47,7 +46,7 @@ namespace BelviLix.Plugins.Revit.Tests
             var host = new Host();
             Assert.Equal("Grille", RevitUtils.RenameRfa(host.UIDocument, "Grille", ClassId("dSupplyType")));
 
-            AddType(host, "dSupplyType", "G-100", "Grille");
+            host.CreateType("dSupplyType", "G-100", "Grille");
 
             Assert.Equal("Grille", RevitUtils.RenameRfa(host.UIDocument, "Grille", ClassId("dSupplyType")));
         }
@@ -56,13 +55,13 @@ namespace BelviLix.Plugins.Revit.Tests
         public void RenameRfaCountsUpWhileTheNameClashesWithAFamilyOfAnotherPartClass()
         {
             var host = new Host();
-            AddType(host, "dSupplyType", "G-100", "Grille");
+            host.CreateType("dSupplyType", "G-100", "Grille");
             Assert.Equal("Grille_0001", RevitUtils.RenameRfa(host.UIDocument, "Grille", ClassId("dExtractType")));
 
-            AddType(host, "dSupplyType", "G-100", "Grille_0001");
+            host.CreateType("dSupplyType", "G-100", "Grille_0001");
             Assert.Equal("Grille_0002", RevitUtils.RenameRfa(host.UIDocument, "Grille", ClassId("dExtractType")));
 
-            AddType(host, "dExtractType", "G-200", "Grille_0002");
+            host.CreateType("dExtractType", "G-200", "Grille_0002");
             Assert.Equal("Grille_0002", RevitUtils.RenameRfa(host.UIDocument, "Grille", ClassId("dExtractType")));
         }
 
@@ -70,29 +69,12 @@ namespace BelviLix.Plugins.Revit.Tests
         public void RenameRfaOfANameEndingInAnUnderscoreAddsNoSecondUnderscoreOnLaterCounts()
         {
             var host = new Host();
-            AddType(host, "dSupplyType", "G-100", "Grille_");
-            AddType(host, "dSupplyType", "G-100", "Grille_0001");
+            host.CreateType("dSupplyType", "G-100", "Grille_");
+            host.CreateType("dSupplyType", "G-100", "Grille_0001");
 
             Assert.Equal("Grille_0002", RevitUtils.RenameRfa(host.UIDocument, "Grille_", ClassId("dExtractType")));
         }
 
         private static uint ClassId(string partClass) => (uint)QpdUtils.partClassNameToId(partClass);
-
-        // A family type as the program makes it: CFamilyCreator reading the QPD stream that QPDManager writes.
-        private static void AddType(Host host, string partClass, string productCode, string rfaName)
-        {
-            var device = Host.Device(partClass, productCode);
-            QPDManager.CreateTempDatabase(ref device);
-            try
-            {
-                FamilySymbol symbol = null;
-                var settings = new CProductDataSettings { SourceQb = device.QpdMemoryStream, ProductID = device.Variants[0].ID, VariantID = device.Variants[0].ID, SizingMode = 1, RfaName = rfaName };
-                Assert.Equal(COperationResult.ResultType.Success, host.Change(() => new CFamilyCreator(host.Application, host.Document, "").CreateFamily(settings, null, ref symbol)).result);
-            }
-            finally
-            {
-                QPDManager.DeleteTempDatabase(device.QpdTempFileName);
-            }
-        }
     }
 }
