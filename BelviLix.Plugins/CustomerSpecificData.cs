@@ -1,4 +1,3 @@
-// This customer's settings and the project systems offered to the user.
 using System;
 using System.Xml.Serialization;
 using Welvidor.RevitCommonUtils;

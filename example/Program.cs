@@ -1,6 +1,3 @@
-// Example: does Revit's part for one product insertion on the Revit stand-in (stubs/Revit).
-// It builds a project (a level, a supply-air duct system), reads a product file, creates the
-// product database and places the product at one point through ProductToRevit.AddProduct.
 using System;
 using System.IO;
 using System.Linq;
@@ -9,13 +6,19 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.UI;
 using BelviLix.Plugins;
-using BelviLix.Plugins.Models.Ventilation;
 using BelviLix.Plugins.QPD;
 using BelviLix.Plugins.Revit;
 using BelviLix.Plugins.Revit.Ventilation;
+using BelviLix.Plugins.UI.Dalvivia.Importing;
+using Welvidor.RevitCommonUtils;
 
 namespace Example
 {
+    /// <summary>
+    /// Does Revit's part for one product insertion on the Revit stand-in (stubs/Revit).
+    /// It builds a project (a level, a supply-air duct system), reads a product file, creates the
+    /// product database and places the product at one point through ProductToRevit.AddProduct.
+    /// </summary>
     public static class Program
     {
         public static int Main(string[] args)
@@ -35,7 +38,7 @@ namespace Example
             var uiDocument = new UIDocument(new UIApplication(application), document);
             uiDocument.PlacementPoints.Enqueue(new XYZ(10, 5, 0));
 
-            var device = XmlSerializeUtils.DeserializeObject<AirDevice>(File.ReadAllText(productFile), null);
+            var device = ProductImport.ReadProduct(productFile);
             var variant = device.Variants[device.GetSelectedVariantIndex()];
             variant.SystemId = system.UniqueId;
 
@@ -56,7 +59,13 @@ namespace Example
             foreach (var instance in new FilteredElementCollector(document).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>())
             {
                 var elevation = UnitUtils.ConvertFromInternalUnits(instance.get_Parameter(BuiltInParameter.INSTANCE_ELEVATION_PARAM).AsDouble(), DisplayUnitType.DUT_MILLIMETERS);
-                var flow = UnitUtils.ConvertFromInternalUnits(instance.get_Parameter(BuiltInParameter.RBS_DUCT_FLOW_PARAM).AsDouble(), DisplayUnitType.DUT_CUBIC_METERS_PER_SECOND);
+                // One connector: the duct flow; a damper or silencer (two connectors): the shared flow rate.
+                var flow = 0.0;
+                var values = new CElementParameters(instance);
+                if (!values.tryGetValue(BuiltInParameter.RBS_DUCT_FLOW_PARAM, ref flow, DisplayUnitType.DUT_CUBIC_METERS_PER_SECOND))
+                {
+                    values.tryGetValue(new CSharedParamId(CSharedParams.FGParam.FGP_CGS_FLOW_RATE), ref flow, DisplayUnitType.DUT_CUBIC_METERS_PER_SECOND);
+                }
                 var connector = instance.MEPModel.ConnectorManager.Connectors.Cast<Connector>().First();
                 Console.WriteLine($"Family:    {instance.Symbol.Family.Name}");
                 Console.WriteLine($"Type:      {instance.Symbol.Name}");

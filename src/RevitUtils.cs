@@ -113,10 +113,17 @@ namespace BelviLix.Plugins.Revit
             }
         }
 
-        /// <summary>Set element metadata: the writing twin of GetElementMetaData</summary>
+        /// <summary>
+        /// Set element metadata
+        /// </summary>
+        /// <param name="element"></param>
+        /// <param name="dataKey"></param>
+        /// <param name="data"></param>
         public static void SetElementMetaData(Element element, string dataKey, string data)
         {
-            new ElementSettings(element, CSchemaFactory.GetSchema(CSchemaFactory.SchemaId_ElementSettings)).SetValue(dataKey, data);
+            ElementSettings elementSettings = new ElementSettings(element, CSchemaFactory.GetSchema(CSchemaFactory.SchemaId_ElementSettings));
+
+            elementSettings.SetValue(dataKey, data);
         }
 
         /// <summary>

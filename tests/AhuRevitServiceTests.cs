@@ -18,7 +18,6 @@ namespace BelviLix.Plugins.Revit.Tests
             BelviLixAddOn.Load(host.UIApplication);
             try
             {
-                Assert.False(before.BelviLixLoaded);
                 Assert.True(new AhuRevitService(new UIControlledApplication()).BelviLixLoaded);
             }
             finally

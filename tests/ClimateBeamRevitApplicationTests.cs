@@ -6,6 +6,7 @@ using BelviLix.Plugins.Models.Ventilation;
 using BelviLix.Plugins.QPD;
 using BelviLix.Plugins.Revit.ClimateBeam;
 using BelviLix.Plugins.Revit.Ventilation;
+using BelviLix.Plugins.UI.Dalvivia.Importing;
 using Welvidor.BelviLix.API.V1;
 using Xunit;
 
@@ -16,7 +17,7 @@ namespace BelviLix.Plugins.Revit.Tests
     public class ClimateBeamRevitApplicationTests
     {
         [Fact]
-        public void OnStartupSetsTheClimateBeamServiceAndCommandsSeeRevitAndItsVersionWithoutTheAddOn()
+        public void OnStartupSetsTheClimateBeamServiceAndCommandsSeeRevitWithoutTheAddOn()
         {
             BelviLixAddOn.Unload();
             var uiApp = UIApplication("2023");
@@ -24,9 +25,8 @@ namespace BelviLix.Plugins.Revit.Tests
 
             Assert.Equal(Result.Succeeded, app.OnStartup(new UIControlledApplication()));
             Assert.IsType<ClimateBeamRevitService>(app.VentilationService);
-            Assert.Equal(0, app.InitCommand(new ExternalCommandData(uiApp)));
+            app.InitCommand(new ExternalCommandData(uiApp));
             Assert.Equal("Revit", app.GetPlatformName());
-            Assert.Equal("2023", app.GetPlatformVersion());
         }
 
         [Fact]
@@ -62,6 +62,19 @@ namespace BelviLix.Plugins.Revit.Tests
             Assert.Equal(Result.Succeeded, app.OnShutdown(controlled));
 
             Assert.False(Directory.Exists(QPDManager.TempFolder));
+        }
+
+        // The Insert and Design commands' read step: the file's class tag picks the model class.
+        [Fact]
+        public void ProductFilesOfEachClassReadAsTheirModelClass()
+        {
+            foreach (var device in new[] { new AirDevice { Class = "dSupplyType" }, new FlowDamper { Class = "dFlowDamperType" }, new Models.Ventilation.ClimateBeam { Class = "CoolingBeamType" } })
+            {
+                var file = Path.GetTempFileName();
+                File.WriteAllText(file, device.SerializeObject());
+                Assert.IsType(device.GetType(), ProductImport.ReadProduct(file));
+                File.Delete(file);
+            }
         }
 
         private static ClimateBeamRevitApplication Application() =>

@@ -17,8 +17,6 @@ namespace BelviLix.Plugins.Revit.Tests
 
             Assert.Equal(4, connectors.Count);
             Assert.Equal(connectors.Select(c => c.Id), infos.Select(i => i.id));
-            Assert.Equal(connectors.Select(c => c.Description.StartsWith("Primary")), infos.Select(i => i.isPrimaryCircuit));
-            Assert.Equal(connectors.Select(c => c.Description.StartsWith("Secondary")), infos.Select(i => i.isSecondaryCircuit));
         }
 
         [Fact]

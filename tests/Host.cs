@@ -1,4 +1,3 @@
-// The host's part for the tests: a stand-in Revit project (a level, duct and piping systems), the user's answers and sample products.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -18,6 +17,9 @@ using Xunit;
 
 namespace BelviLix.Plugins.Revit.Tests
 {
+    /// <summary>
+    /// The host's part for the tests: a stand-in Revit project (a level, duct and piping systems), the user's answers and sample products.
+    /// </summary>
     public class Host
     {
         public Host()

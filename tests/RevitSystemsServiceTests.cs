@@ -30,11 +30,7 @@ namespace BelviLix.Plugins.Revit.Tests
 
             var systems = RevitSystemsService.GetHeatingCoolingSystems(host.Document);
 
-            Assert.Equal(2, systems.Count);
-            Assert.Equal(heating.Id.ToString(), systems[0].ID);
-            Assert.Equal(55, systems[0].Temp1, 6);
-            Assert.Equal(cooling.Id.ToString(), systems[1].ID);
-            Assert.Equal(18, systems[1].Temp1, 6);
+            Assert.Equal(new[] { (heating.Id.ToString(), 55.0), (cooling.Id.ToString(), 18.0) }, systems.Select(s => (s.ID, System.Math.Round(s.Temp1, 6))));
         }
     }
 }

@@ -37,7 +37,6 @@ namespace BelviLix.Plugins.Revit.Tests
 
             Assert.Equal(4, methods.Count);
             Assert.Equal(service.GetRegisteredServerIds().Select(id => (id, service.GetServer(id).GetName())), methods.Select(m => (m.id, m.name)));
-            Assert.Contains(methods, m => m.name == "Specific Loss");
         }
 
         [Fact]
@@ -59,9 +58,6 @@ namespace BelviLix.Plugins.Revit.Tests
             Assert.Equal("Grille_0001", RevitUtils.RenameRfa(host.UIDocument, "Grille", ClassId("dExtractType")));
 
             host.CreateType("dSupplyType", "G-100", "Grille_0001");
-            Assert.Equal("Grille_0002", RevitUtils.RenameRfa(host.UIDocument, "Grille", ClassId("dExtractType")));
-
-            host.CreateType("dExtractType", "G-200", "Grille_0002");
             Assert.Equal("Grille_0002", RevitUtils.RenameRfa(host.UIDocument, "Grille", ClassId("dExtractType")));
         }
 

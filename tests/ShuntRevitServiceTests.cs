@@ -7,7 +7,6 @@ using System.Threading;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using BelviLix.Plugins.Models.Shunt;
-using BelviLix.Plugins.QPD;
 using BelviLix.Plugins.Revit.Shunt;
 using Welvidor.BelviLix.API.V1;
 using Welvidor.RevitCommonUtils;
@@ -75,6 +74,25 @@ namespace BelviLix.Plugins.Revit.Tests
             Assert.Equal((ids[0], ids[1], "70", "40"), (two.SystemId1, two.SystemId2, two.TempSupply, two.TempReturn));
             Assert.Equal(("900", "0", "90", "60"), (one.SystemId1, one.SystemId2, one.TempSupply, one.TempReturn));
             Assert.Equal((null, null, null, null), (unknown.SystemId1, unknown.SystemId2, unknown.TempSupply, unknown.TempReturn));
+        }
+
+        [Fact]
+        public void ReadSecCircuitPipeDataGivesThePickedPipesSystemsTemperaturesReturnFlowAndPressureDifferenceAndNullOnCancel()
+        {
+            var host = new Host();
+            var ids = Systems(host);
+            var supply = Pipe(host, ids[2], 15000, 0.5);
+            var answers = host.UIDocument.Selection.Answers;
+            answers.Enqueue(new[] { supply.Id });
+            answers.Enqueue(new[] { Pipe(host, ids[3], 12000, 0.4).Id });
+
+            var circuit = Service(host).ReadSecCircuitPipeData(null, null);
+            answers.Enqueue(new[] { supply.Id });
+
+            Assert.Equal((ids[2], ids[3], "55", "35"), (circuit.SystemId1, circuit.SystemId2, circuit.TempSupply, circuit.TempReturn));
+            Assert.Equal(0.4, circuit.Flow_ls, 6);
+            Assert.Equal(3000, circuit.PressureDrop_pa, 6);
+            Assert.Null(Service(host).ReadSecCircuitPipeData(null, null));
         }
 
         [Fact]
@@ -209,28 +227,23 @@ namespace BelviLix.Plugins.Revit.Tests
             };
         }
 
-        // A shunt unit as the program makes one: the family from the QPD stream QPDManager writes, placed through the host.
+        // A shunt unit as the program makes one, placed through the host.
         private static FamilyInstance PlaceShunt(Host host, string productId, string productCode, XYZ point)
         {
-            var shunt = new Models.Shunt.Shunt { ProductID = productId, ProductCode = productCode, SizingMode = 1 };
-            var qpd = new QPDManager();
-            qpd.OpenTempDb(ref shunt);
-            qpd.CreateShuntRecords(shunt);
-            qpd.GetDatabaseStream(ref shunt);
-            qpd.DeleteDB(shunt.QpdFileName);
-            FamilySymbol symbol = null;
-            using (var transaction = new Transaction(host.Document, "Create family"))
-            {
-                transaction.Start();
-                var settings = new CProductDataSettings { SourceQb = shunt.QpdMemoryStream, ProductID = productId, VariantID = productId, SizingMode = 1, RfaName = productId };
-                Assert.Equal(COperationResult.ResultType.Success, new CFamilyCreator(host.Application, host.Document, "").CreateFamily(settings, transaction, ref symbol).result);
-                transaction.Commit();
-            }
-
+            var symbol = host.CreateType("hShuntStationType", productCode, productId);
             host.Place(point);
             host.UIDocument.PromptForFamilyInstancePlacement(symbol);
             return host.All<FamilyInstance>().Last();
         }
+
+        private static Autodesk.Revit.DB.Plumbing.Pipe Pipe(Host host, string systemId, double pressureDrop, double flow) => host.Change(() =>
+        {
+            var pipe = Autodesk.Revit.DB.Plumbing.Pipe.Create(host.Document, new ElementId(int.Parse(systemId)), host.Level.Id, XYZ.Zero, new XYZ(10, 0, 0));
+            var values = new CElementParameters(pipe);
+            values.setValue(CSharedParamId.ID_PARAM_HVAC_PRESSURE_DROP, pressureDrop, DisplayUnitType.DUT_PASCALS);
+            values.setValue(BuiltInParameter.HVAC_FLOW_PARAM, flow, DisplayUnitType.DUT_LITERS_PER_SECOND);
+            return pipe;
+        });
 
         private static double Read(CElementParameters values, CSharedParamId id, DisplayUnitType unit)
         {

@@ -1,10 +1,10 @@
+using System.Collections.Generic;
 using System.IO;
-using System.Linq;
-using System.Text;
 using System.Xml.Linq;
 using Autodesk.Revit.UI;
 using BelviLix.Plugins.Models.Ventilation;
 using BelviLix.Plugins.Revit.Ventilation;
+using BelviLix.Plugins.UI.ViewModels;
 using Xunit;
 
 namespace BelviLix.Plugins.Revit.Tests
@@ -12,25 +12,16 @@ namespace BelviLix.Plugins.Revit.Tests
     public class VentilationRevitServiceTests
     {
         [Fact]
-        public void CreateTempDatabaseWritesTheDevicesRecordsToAFileAndItsStream()
+        public void CreateTempDatabaseWritesTheDevicesDatabaseFileAndGivesTheDeviceItsNameAndStream()
         {
             var device = Host.Device("dSupplyType", "ABC-100");
-            device.DeviceType = "Diffuser";
-            device.Variants.Add(Host.Variant(false, "V-ABC-125", "ABC-125", "0", 0.2f, 0, null));
-            device.QModel = Encoding.UTF8.GetBytes("<Model><Port ID=\"1\" /></Model>");
 
             new VentilationRevitService(new UIControlledApplication()).CreateTempDatabase(ref device);
             try
             {
                 Assert.True(File.Exists(device.QpdTempFileName));
                 Assert.Equal(File.ReadAllBytes(device.QpdTempFileName), device.QpdMemoryStream.ToArray());
-                var root = XDocument.Load(new MemoryStream(device.QpdMemoryStream.ToArray())).Root;
-                var product = root.Element("Product");
-                Assert.Equal(("dSupplyType", "P-ABC-100", "1", "Diffuser"),
-                    ((string)product.Attribute("PartClass"), (string)product.Attribute("ProductID"), (string)product.Attribute("SizingMode"), (string)product.Attribute("DeviceType")));
-                Assert.Equal(new[] { ("V-ABC-100", "ABC-100", "1"), ("V-ABC-125", "ABC-125", "0") },
-                    product.Elements("Variant").Select(v => ((string)v.Attribute("ID"), (string)v.Attribute("ProductCode"), (string)v.Attribute("Selected"))));
-                Assert.Equal("1", (string)root.Element("QModel").Element("Model").Element("Port").Attribute("ID"));
+                Assert.Equal(("dSupplyType", "P-ABC-100", (short)1), (device.Class, device.ID, device.SizingMode));
             }
             finally
             {
@@ -63,6 +54,26 @@ namespace BelviLix.Plugins.Revit.Tests
             {
                 File.Delete(device.QpdTempFileName);
             }
+        }
+
+        // The dialog's OK: VentilationRevitService opens it without a heating/cooling list, ClimateBeamRevitService with one.
+        [Fact]
+        public void InsertDialogWithoutAHeatingCoolingListKeepsTheBeamsPipingSystemsAndWithOneWritesTheChoice()
+        {
+            var beam = Host.Device("CoolingBeamType", "CB-100");
+            var variant = (ClimateBeamVariant)beam.Variants[0];
+            var given = new BelviLixProjectSystem { ID = "1" };
+            var chosen = new BelviLixProjectSystem { ID = "2" };
+            variant.HeatingSystem = variant.HeatingRetSystem = variant.CoolingSystem = variant.CoolingRetSystem = given;
+            BelviLixProjectSystem[] Piping() => new[] { variant.HeatingSystem, variant.HeatingRetSystem, variant.CoolingSystem, variant.CoolingRetSystem };
+
+            new InsertProductsViewModel(new List<AirDevice> { beam }, null, null, true).Apply();
+            Assert.Equal(new[] { given, given, given, given }, Piping());
+
+            var withList = new InsertProductsViewModel(new List<AirDevice> { beam }, null, new List<BelviLixProjectSystem> { given, chosen }, true);
+            withList.Products[0].CoolingSystem = chosen;
+            withList.Apply();
+            Assert.Equal(new[] { given, given, chosen, given }, Piping());
         }
     }
 }

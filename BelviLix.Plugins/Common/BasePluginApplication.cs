@@ -1,4 +1,3 @@
-// Base of the plug-in applications: name and log4net logging from the logging configuration file.
 using System;
 using System.IO;
 using log4net;

@@ -1,4 +1,3 @@
-// Small shared data holders of the plug-in framework.
 using System.Windows.Media.Media3D;
 
 namespace BelviLix.Plugins.Common

@@ -1,4 +1,3 @@
-// Client of the companion BelviLix add-on: asks it for API access.
 using Autodesk.Revit.UI;
 using Welvidor.BelviLix.API.V1;
 

@@ -1,4 +1,3 @@
-// Electrical connection data of a product variant.
 namespace BelviLix.Plugins.Models
 {
     public class ElectConnDimData

@@ -1,4 +1,3 @@
-// The temporary product database (QPD): one XML file per product in the application's temp folder.
 using System;
 using System.IO;
 using System.Linq;
@@ -10,6 +9,9 @@ using ShuntModel = BelviLix.Plugins.Models.Shunt.Shunt;
 
 namespace BelviLix.Plugins.QPD
 {
+    /// <summary>
+    /// The temporary product database (QPD): one XML file per product in the application's temp folder.
+    /// </summary>
     public class QPDManager
     {
         public static QPDManager qpdManager;
@@ -81,22 +83,12 @@ namespace BelviLix.Plugins.QPD
             Save();
         }
 
-        // Copies the records of the database the device came with (or of the file sourceFile) and
-        // updates the device from them.
+        // Copies the records of the database the device came with and updates the device from them.
         public void CopyAirDeviceRecords(ref AirDevice airDevice, string sourceFile)
         {
-            XDocument source;
-            if (string.IsNullOrEmpty(sourceFile))
-            {
-                airDevice.QpdMemoryStream.Position = 0;
-                source = XDocument.Load(airDevice.QpdMemoryStream);
-                airDevice.QpdMemoryStream.Position = 0;
-            }
-            else
-            {
-                source = XDocument.Load(sourceFile);
-            }
-
+            airDevice.QpdMemoryStream.Position = 0;
+            var source = XDocument.Load(airDevice.QpdMemoryStream);
+            airDevice.QpdMemoryStream.Position = 0;
             var product = source.Root?.Element("Product") ?? throw new InvalidDataException("The product database holds no product.");
             database.Root.Add(new XElement(product));
             var qmodel = source.Root.Element("QModel");

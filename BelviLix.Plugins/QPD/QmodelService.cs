@@ -1,6 +1,3 @@
-// Reads the connection ports from a product's geometry model XML:
-// <GeometryModel><Port ID="1" Position="x,y,z" Direction="x,y,z" Normal="x,y,z"/>...</GeometryModel>
-// (mm, invariant numbers); a number may instead name a parameter of GeometryModelParams ("name=value;...").
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -21,6 +18,11 @@ namespace BelviLix.Plugins.QPD
         public Vector3D Normal { get; set; }
     }
 
+    /// <summary>
+    /// Reads the connection ports from a product's geometry model XML:
+    /// &lt;GeometryModel&gt;&lt;Port ID="1" Position="x,y,z" Direction="x,y,z" Normal="x,y,z"/&gt;...&lt;/GeometryModel&gt;
+    /// (mm, invariant numbers); a number may instead name a parameter of GeometryModelParams ("name=value;...").
+    /// </summary>
     public class QmodelService
     {
         private readonly Stream qmodel;

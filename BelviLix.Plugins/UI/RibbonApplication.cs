@@ -1,4 +1,3 @@
-// The plug-in's ribbon: a tab and a panel named after the customer, and its push buttons.
 using System.IO;
 using System.Linq;
 using System.Reflection;

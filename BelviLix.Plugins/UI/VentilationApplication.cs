@@ -1,4 +1,3 @@
-// The framework's ventilation application: the insert and design commands on top of a VentilationService.
 using System;
 using System.Windows;
 using BelviLix.Plugins.Common;
@@ -7,7 +6,7 @@ using BelviLix.Plugins.UI.Dalvivia.Importing;
 
 namespace BelviLix.Plugins.UI
 {
-    public class VentilationApplication : BasePluginApplication
+    public abstract class VentilationApplication : BasePluginApplication
     {
         public VentilationApplication(string pluginName, string loggingConfigurationFile)
             : base(pluginName, loggingConfigurationFile)
@@ -29,12 +28,12 @@ namespace BelviLix.Plugins.UI
 
         public virtual void CommandInsert(Version pluginVersion, bool showInsertView = false)
         {
-            Insert(pluginVersion, showInsertView, null);
+            Insert(pluginVersion, showInsertView);
         }
 
         public void CommandInsertClimateBeam(Version pluginVersion, bool showInsertView)
         {
-            Insert(pluginVersion, showInsertView, typeof(ClimateBeam));
+            Insert(pluginVersion, showInsertView);
         }
 
         public virtual void CommandDesign(Version pluginVersion)
@@ -42,17 +41,11 @@ namespace BelviLix.Plugins.UI
             CommandInsert(pluginVersion, true);
         }
 
-        public virtual string GetPlatformName()
-        {
-            return "Revit";
-        }
+        public abstract string GetPlatformName();
 
-        public virtual string GetPlatformVersion()
-        {
-            return string.Empty;
-        }
+        public abstract string GetPlatformVersion();
 
-        private void Insert(Version pluginVersion, bool showInsertView, Type productType)
+        private void Insert(Version pluginVersion, bool showInsertView)
         {
             try
             {
@@ -60,7 +53,7 @@ namespace BelviLix.Plugins.UI
                 var fileName = ProductImport.SelectProductFile();
                 if (fileName != null)
                 {
-                    VentilationService.InsertAirDevice(ProductImport.ReadProduct(fileName, productType), showInsertView);
+                    VentilationService.InsertAirDevice(ProductImport.ReadProduct(fileName), showInsertView);
                 }
             }
             catch (Exception ex)

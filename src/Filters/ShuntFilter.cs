@@ -1,4 +1,3 @@
-// Selection filter that accepts shunt units (types of the shunt station part class).
 namespace BelviLix.Plugins.Revit.Filters
 {
     using System;

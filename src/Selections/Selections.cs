@@ -1,4 +1,3 @@
-// User picks of spaces, pipes and devices through the host's selection.
 namespace BelviLix.Plugins.Revit.Selections
 {
     using System;

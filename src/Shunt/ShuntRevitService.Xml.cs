@@ -1,4 +1,3 @@
-// The other half of ShuntRevitService: the stored shunt XML and the secondary circuit check.
 using System.Windows;
 using Autodesk.Revit.DB;
 using Welvidor.RevitAPI.ExtStorage;

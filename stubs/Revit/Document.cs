@@ -250,7 +250,6 @@ namespace Autodesk.Revit.DB
         private TransactionStatus status = TransactionStatus.Uninitialized;
         internal readonly List<Action> undo = new List<Action>();
 
-        public TransactionGroup(Document document) : this(document, null) { }
         public TransactionGroup(Document document, string name)
         {
             this.document = document;

@@ -23,12 +23,9 @@ namespace Autodesk.Revit.DB
         public XYZ Origin { get; set; } = XYZ.Zero;
     }
 
-    public enum FamilySource { Family, Project }
-
     public interface IFamilyLoadOptions
     {
         bool OnFamilyFound(bool familyInUse, out bool overwriteParameterValues);
-        bool OnSharedFamilyFound(Family sharedFamily, bool familyInUse, out FamilySource source, out bool overwriteParameterValues);
     }
 
     public class Family : Element
@@ -150,7 +147,6 @@ namespace Autodesk.Revit.DB
         internal object value;
         internal FamilyParameter(string name) { Definition = new Definition(name); }
         public Definition Definition { get; }
-        public bool IsInstance { get; internal set; } = true;
     }
 
     public class FamilyManager
@@ -169,7 +165,7 @@ namespace Autodesk.Revit.DB
             {
                 throw new InvalidOperationException("A family parameter named " + name + " exists already.");
             }
-            var p = new FamilyParameter(name) { IsInstance = isInstance };
+            var p = new FamilyParameter(name);
             document.Change(() => parameters.Remove(p));
             parameters.Add(p);
             return p;

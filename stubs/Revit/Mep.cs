@@ -45,20 +45,17 @@ namespace Autodesk.Revit.DB
     {
         internal ConnectorManager(Element owner, IEnumerable<ConnectorDefinition> definitions)
         {
-            Owner = owner;
             foreach (var d in definitions)
             {
                 Connectors.Insert(new Connector(owner, d));
             }
         }
-        public Element Owner { get; }
         public ConnectorSet Connectors { get; } = new ConnectorSet();
     }
 
     public class ConnectorSet : IEnumerable
     {
         private readonly List<Connector> list = new List<Connector>();
-        public int Size => list.Count;
         public bool Insert(Connector connector)
         {
             if (list.Contains(connector)) return false;

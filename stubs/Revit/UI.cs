@@ -63,8 +63,6 @@ namespace Autodesk.Revit.UI
     public class ElementSet : IEnumerable
     {
         private readonly List<Element> list = new List<Element>();
-        public int Size => list.Count;
-        public void Insert(Element element) => list.Add(element);
         public IEnumerator GetEnumerator() => list.GetEnumerator();
     }
 
@@ -126,8 +124,6 @@ namespace Autodesk.Revit.UI
     {
         private readonly Dictionary<string, List<RibbonPanel>> tabs = new Dictionary<string, List<RibbonPanel>>();
 
-        public AddInId ActiveAddInId { get; set; } = new AddInId(new Guid("6c4a1e2b-3f7d-4b8e-9a10-000000000001"));
-
         public void CreateRibbonTab(string tabName)
         {
             if (tabs.ContainsKey(tabName))
@@ -176,11 +172,6 @@ namespace Autodesk.Revit.UI
         public object Image { get; set; }
     }
 
-    public class SplitButtonData : RibbonItemData
-    {
-        public SplitButtonData(string name, string text) { Name = name; Text = text; }
-    }
-
     public abstract class RibbonItem
     {
         public RibbonItemData Data { get; internal set; }
@@ -189,52 +180,27 @@ namespace Autodesk.Revit.UI
 
     public class PushButton : RibbonItem
     {
-        public string ClassName => ((PushButtonData)Data).ClassName;
     }
 
     public class SplitButton : RibbonItem
     {
-        private readonly List<PushButton> items = new List<PushButton>();
-        public IList<RibbonItem> GetItems() => items.ToList<RibbonItem>();
-
-        public PushButton AddPushButton(PushButtonData data)
-        {
-            var button = new PushButton { Data = data };
-            items.Add(button);
-            return button;
-        }
+        public PushButton AddPushButton(PushButtonData data) => new PushButton { Data = data };
     }
 
     public class RibbonPanel
     {
         private readonly List<RibbonItem> items = new List<RibbonItem>();
         public string Name { get; internal set; }
-        public IList<RibbonItem> GetItems() => items.ToList();
-        public PushButton AddItem(PushButtonData data) => (PushButton)AddItem((RibbonItemData)data);
 
-        public RibbonItem AddItem(RibbonItemData data)
+        public PushButton AddItem(PushButtonData data)
         {
             if (items.Any(i => i.Name == data.Name))
             {
                 throw new Exceptions.ArgumentException("The panel has an item named " + data.Name + " already.");
             }
-            var item = data is PushButtonData ? new PushButton { Data = data } : (RibbonItem)new SplitButton { Data = data };
+            var item = new PushButton { Data = data };
             items.Add(item);
             return item;
-        }
-    }
-
-    public enum TaskDialogResult { None, Ok, Cancel, Close }
-
-    public static class TaskDialog
-    {
-        public static List<(string Title, string Message)> Shown { get; } = new List<(string, string)>();
-
-        public static TaskDialogResult Show(string title, string mainInstruction)
-        {
-            Shown.Add((title, mainInstruction));
-            Console.WriteLine("[TaskDialog] " + title + ": " + mainInstruction);
-            return TaskDialogResult.Close;
         }
     }
 }
@@ -257,12 +223,8 @@ namespace Autodesk.Revit.UI.Selection
 
         public Queue<IList<ElementId>> Answers { get; } = new Queue<IList<ElementId>>();
 
-        public Reference PickObject(ObjectType objectType, string statusPrompt) => PickObject(objectType, null, statusPrompt);
-
         public Reference PickObject(ObjectType objectType, ISelectionFilter filter, string statusPrompt) =>
             PickObjects(objectType, filter, statusPrompt).FirstOrDefault() ?? throw new Exceptions.OperationCanceledException();
-
-        public IList<Reference> PickObjects(ObjectType objectType, string statusPrompt) => PickObjects(objectType, null, statusPrompt);
 
         public IList<Reference> PickObjects(ObjectType objectType, ISelectionFilter filter, string statusPrompt)
         {
@@ -270,7 +232,7 @@ namespace Autodesk.Revit.UI.Selection
             {
                 throw new Exceptions.OperationCanceledException();
             }
-            return Answers.Dequeue().Select(document.GetElement).Where(e => e != null && (filter == null || filter.AllowElement(e)))
+            return Answers.Dequeue().Select(document.GetElement).Where(e => e != null && (filter.AllowElement(e)))
                 .Select(e => new Reference(e)).ToList();
         }
     }

@@ -259,13 +259,6 @@ namespace Welvidor.RevitCommonUtils
             overwriteParameterValues = true;
             return true;
         }
-
-        public bool OnSharedFamilyFound(Family sharedFamily, bool familyInUse, out FamilySource source, out bool overwriteParameterValues)
-        {
-            source = FamilySource.Family;
-            overwriteParameterValues = true;
-            return true;
-        }
     }
 
     public class CInstanceCreator

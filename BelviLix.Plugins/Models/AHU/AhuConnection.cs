@@ -1,4 +1,3 @@
-// A connection of an air handling unit.
 using System.Runtime.Serialization;
 using System.Windows.Media.Media3D;
 

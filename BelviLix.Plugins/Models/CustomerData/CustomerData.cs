@@ -1,4 +1,3 @@
-// The customer of this plug-in build and its temporary files.
 using System.IO;
 using BelviLix.Plugins.QPD;
 

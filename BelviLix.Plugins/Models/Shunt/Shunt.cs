@@ -1,4 +1,3 @@
-// Shunt unit model: circuits, valves and the shunt service the Revit layer implements.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,4 +1,3 @@
-// Spaces, the product instances in them and the space service the Revit layer implements.
 using System.Collections.Generic;
 using System.Windows.Media.Media3D;
 using System.Xml.Serialization;

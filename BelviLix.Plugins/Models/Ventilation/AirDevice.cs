@@ -1,4 +1,3 @@
-// Air device models (terminals, dampers, silencers, climate beams) and the ventilation service.
 using System.Collections.Generic;
 using System.IO;
 using System.Xml.Serialization;

@@ -1,4 +1,3 @@
-// Imports the product file that the manufacturer's selection program exports (the product model as XML).
 using System;
 using System.IO;
 using System.Windows.Forms;
@@ -6,6 +5,9 @@ using BelviLix.Plugins.Models.Ventilation;
 
 namespace BelviLix.Plugins.UI.Dalvivia.Importing
 {
+    /// <summary>
+    /// Imports the product file that the manufacturer's selection program exports (the product model as XML).
+    /// </summary>
     public static class ProductImport
     {
         public static string SelectProductFile()
@@ -16,11 +18,11 @@ namespace BelviLix.Plugins.UI.Dalvivia.Importing
             }
         }
 
-        // Without a type, the product's class tag chooses the model class (as the Revit layer expects).
-        public static AirDevice ReadProduct(string fileName, Type productType = null)
+        // The product's class tag chooses the model class (as the Revit layer expects).
+        public static AirDevice ReadProduct(string fileName)
         {
             var xml = File.ReadAllText(fileName);
-            return (AirDevice)XmlSerializeUtils.DeserializeObject(xml, productType ?? ProductType(xml));
+            return (AirDevice)XmlSerializeUtils.DeserializeObject(xml, ProductType(xml));
         }
 
         private static Type ProductType(string xml)

@@ -1,9 +1,11 @@
-// A small WinForms window with a marquee progress bar, shown while a family is being created.
 using System.Drawing;
 using System.Windows.Forms;
 
 namespace BelviLix.Plugins.UI.ProgressBar
 {
+    /// <summary>
+    /// A small window with a marquee progress bar, shown while a family is being created.
+    /// </summary>
     public class PluginProgressBarForm : Form
     {
         public PluginProgressBarForm()

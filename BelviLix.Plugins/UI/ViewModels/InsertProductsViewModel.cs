@@ -1,4 +1,3 @@
-// The insert dialog's data: the products to insert, each with its chosen ventilation system (and piping systems for beams).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -7,12 +6,16 @@ using BelviLix.Plugins.Models.Ventilation;
 
 namespace BelviLix.Plugins.UI.ViewModels
 {
+    /// <summary>
+    /// The insert dialog's data: the products to insert, each with its chosen ventilation system (and piping systems for beams).
+    /// Without a heating/cooling list, the beams keep the piping systems they came with.
+    /// </summary>
     public class InsertProductsViewModel
     {
         public InsertProductsViewModel(List<AirDevice> airDevices, List<BelviLixProjectSystem> ventilationSystems, List<BelviLixProjectSystem> heatingCoolingSystems, bool selectSystems)
         {
             VentilationSystems = ventilationSystems ?? new List<BelviLixProjectSystem>();
-            HeatingCoolingSystems = heatingCoolingSystems ?? new List<BelviLixProjectSystem>();
+            HeatingCoolingSystems = heatingCoolingSystems;
             SelectSystems = selectSystems;
             AddDevices(airDevices);
         }
@@ -51,7 +54,7 @@ namespace BelviLix.Plugins.UI.ViewModels
         {
             if (SelectSystems)
             {
-                Products.ForEach(p => p.Apply());
+                Products.ForEach(p => p.Apply(HeatingCoolingSystems != null));
             }
         }
 
@@ -100,10 +103,10 @@ namespace BelviLix.Plugins.UI.ViewModels
 
         public BelviLixProjectSystem CoolingRetSystem { get; set; }
 
-        internal void Apply()
+        internal void Apply(bool pipingSystems)
         {
             setSystemId(VentilationSystem?.ID);
-            if (variant is ClimateBeamVariant beam)
+            if (pipingSystems && variant is ClimateBeamVariant beam)
             {
                 beam.HeatingSystem = HeatingSystem;
                 beam.HeatingRetSystem = HeatingRetSystem;
@@ -114,7 +117,7 @@ namespace BelviLix.Plugins.UI.ViewModels
 
         private static BelviLixProjectSystem Find(List<BelviLixProjectSystem> systems, string id)
         {
-            return id == null ? null : systems.FirstOrDefault(s => s.ID == id);
+            return id == null ? null : systems?.FirstOrDefault(s => s.ID == id);
         }
     }
 }

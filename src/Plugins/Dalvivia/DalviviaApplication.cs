@@ -1,4 +1,3 @@
-// The start: the application Revit loads, its ribbon panel and the two commands.
 namespace BelviLix.Plugins.Revit.Plugins.Dalvivia
 {
     using System.IO;
@@ -8,6 +7,9 @@ namespace BelviLix.Plugins.Revit.Plugins.Dalvivia
     using Autodesk.Revit.UI;
     using BelviLix.Plugins.Revit.ClimateBeam;
 
+    /// <summary>
+    /// The application Revit loads (Dalvivia.addin names it); Ribbon adds its two commands.
+    /// </summary>
     public class DalviviaApplication : ClimateBeamRevitApplication, IExternalApplication
     {
         public DalviviaApplication()
