@@ -232,7 +232,7 @@ namespace Autodesk.Revit.UI.Selection
             {
                 throw new Exceptions.OperationCanceledException();
             }
-            return Answers.Dequeue().Select(document.GetElement).Where(e => e != null && (filter.AllowElement(e)))
+            return Answers.Dequeue().Select(document.GetElement).Where(e => e != null && filter.AllowElement(e))
                 .Select(e => new Reference(e)).ToList();
         }
     }
