@@ -54,8 +54,8 @@ namespace BelviLix.Plugins.Revit.ClimateBeam
         }
 
         /// <summary>
-        /// Returns the selected variant's product code, or null after showing the error when
-        /// anything fails.
+        /// Returns the selected variant's product code, or null when the user cancels, or after
+        /// showing the error when anything fails. The temp database is deleted on every path.
         /// </summary>
         public override string InsertAirDevice(AirDevice airDevice, bool showInsertView)
         {
@@ -84,7 +84,10 @@ namespace BelviLix.Plugins.Revit.ClimateBeam
                 // companion add-on is present.
                 if (BelviLixLoaded && !hasExtractHood)
                 {
-                    ProductToBelviLix(airDevice, allVariants);
+                    if (!ProductToBelviLix(airDevice, allVariants))
+                    {
+                        return null;
+                    }
                 }
                 else if (showInsertView)
                 {
@@ -129,6 +132,10 @@ namespace BelviLix.Plugins.Revit.ClimateBeam
                             }
                         }
                     }
+                    else
+                    {
+                        return null;
+                    }
                 }
                 else
                 {
@@ -154,8 +161,6 @@ namespace BelviLix.Plugins.Revit.ClimateBeam
                     }
                 }
 
-                // Skipped when an exception is thrown, so the temp database then stays on disk.
-                QPDManager.DeleteTempDatabase(airDevice.QpdTempFileName);
                 return airDevice.GetSelectedVariantProductCodeAll();
             }
             catch (Exception ex)
@@ -164,6 +169,10 @@ namespace BelviLix.Plugins.Revit.ClimateBeam
                 // was sent to Revit.
                 string insertTarget = BelviLixLoaded ? "BelviLix" : "Revit";
                 MessageBox.Show("Cannot insert device to " + insertTarget + " project." + Environment.NewLine + ex.Message, "Air device insert operation", MessageBoxButton.OK, MessageBoxImage.Hand);
+            }
+            finally
+            {
+                QPDManager.DeleteTempDatabase(airDevice.QpdTempFileName);
             }
             return null;
         }
@@ -181,9 +190,9 @@ namespace BelviLix.Plugins.Revit.ClimateBeam
 
         /// <summary>
         /// Adds the product to the companion add-on's dataset and starts installation only when the
-        /// add ended in Success; Cancel stops silently.
+        /// add ended in Success; a Cancel in either step returns false.
         /// </summary>
-        private void ProductToBelviLix(AirDevice airDevice, bool allVariants = false)
+        private bool ProductToBelviLix(AirDevice airDevice, bool allVariants = false)
         {
             int belviLixClassID = QPDManager.MagiQpdSrvClassId(airDevice.Class);
             if (MagiRevClient is IApiAccess api)
@@ -195,8 +204,10 @@ namespace BelviLix.Plugins.Revit.ClimateBeam
                 ApiStatusCode result = api.Api.ProductManagement.AddProductToDataset(airDevice.QpdMemoryStream, belviLixClassID, airDevice.DeviceType, ref productID);
                 if (VerifyBelviLixApiResult(result))
                 {
-                    VerifyBelviLixApiResult(api.Api.ProductManagement.StartProductInstallation(belviLixClassID, variantID));
+                    return VerifyBelviLixApiResult(api.Api.ProductManagement.StartProductInstallation(belviLixClassID, variantID));
                 }
+
+                return false;
             }
             else
             {
