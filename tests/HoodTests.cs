@@ -39,19 +39,21 @@ namespace BelviLix.Plugins.Revit.Tests
             AssertNoFrameFamily(host);
         }
 
-        [Fact]
-        public void AddHoodDevicePlacesTheHoodAtTheLocationWithItsFlowInTheGivenDuctSystem()
+        [Theory]
+        [InlineData("HOOD-1")]
+        [InlineData("HÖÖD-1")]
+        public void AddHoodDevicePlacesTheHoodAtTheLocationWithItsFlowInTheGivenDuctSystem(string productCode)
         {
             var host = new Host();
             var other = host.DuctSystem(DuctSystemType.ReturnAir, "RA 1");
             var system = host.DuctSystem(DuctSystemType.ReturnAir, "RA 2");
             var location = new RevitFamilyInstanceLocation(new XYZ(3, 4, 0), -XYZ.BasisX, XYZ.BasisY);
 
-            var (success, elementId, categoryId) = AddHood(host, "V-HOOD-1", location, system.Id.IntegerValue);
+            var (success, elementId, categoryId) = AddHood(host, "V-" + productCode, location, system.Id.IntegerValue, productCode);
 
             Assert.True(success);
             var hood = Assert.IsType<FamilyInstance>(host.Document.GetElement(elementId));
-            Assert.Equal(("V-HOOD-1", "HOOD-1"), (hood.Symbol.Family.Name, hood.Symbol.Name));
+            Assert.Equal(("V-" + productCode, productCode), (hood.Symbol.Family.Name, hood.Symbol.Name));
             Assert.Equal(hood.Category.Id, categoryId);
             var elevation = UnitUtils.ConvertToInternalUnits(2300, DisplayUnitType.DUT_MILLIMETERS);
             Assert.Equal(elevation, hood.get_Parameter(BuiltInParameter.INSTANCE_ELEVATION_PARAM).AsDouble(), 9);
@@ -110,9 +112,9 @@ namespace BelviLix.Plugins.Revit.Tests
         }
 
         // The hood reads the QPD file that QPDManager writes from the extract hood's AirDevice (as ClimateBeamRevitService does).
-        private static (bool, ElementId, ElementId) AddHood(Host host, string familyId, RevitFamilyInstanceLocation location, int systemId)
+        private static (bool, ElementId, ElementId) AddHood(Host host, string familyId, RevitFamilyInstanceLocation location, int systemId, string productCode = "HOOD-1")
         {
-            var device = Host.Device("dExtractType", "HOOD-1");
+            var device = Host.Device("dExtractType", productCode);
             QPDManager.CreateTempDatabase(ref device);
             try
             {

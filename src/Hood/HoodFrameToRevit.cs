@@ -132,9 +132,9 @@ namespace BelviLix.Plugins.Revit.Hood
             }
             catch (Exception)
             {
-                // Rolls back whichever transaction was last assigned; after a committed one this
-                // acts on an already finished transaction.
-                trans?.RollBack();
+                // Rolls back whichever transaction was last assigned, unless its using block has
+                // already disposed (and so rolled back or committed) it.
+                if (trans != null && trans.IsValidObject) trans.RollBack();
             }
 
             return result;
@@ -197,6 +197,7 @@ namespace BelviLix.Plugins.Revit.Hood
             catch (Exception)
             {
                 statusMsg = "Family instance creation failed.";
+                elementIds = null;
             }
 
             return elementIds;

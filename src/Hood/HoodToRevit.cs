@@ -112,8 +112,9 @@ namespace BelviLix.Plugins.Revit.Hood
                     // Merges the inner transactions into one undo step named after the family.
                     trans0.Assimilate();
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    statusMsg = ex.Message;
                     trans0.RollBack();
                 }
             }
@@ -223,9 +224,9 @@ namespace BelviLix.Plugins.Revit.Hood
                             }
                             catch (InvalidOperationException)
                             {
-                                // Stops the whole method, so no connectors are added to the
-                                // system.
-                                return;
+                                // A refused flow fails the instance creation, which is then
+                                // rolled back.
+                                throw;
                             }
                             finally
                             {
@@ -273,8 +274,8 @@ namespace BelviLix.Plugins.Revit.Hood
                 RfaName = this.rfaName,
             };
             var createFamilyXml = XmlSerializeUtils.SerializeObject(createFamily);
-            // ASCII encoding turns any non-ASCII character in paths or parameters into '?'.
-            MemoryStream ms = new MemoryStream(System.Text.Encoding.ASCII.GetBytes(createFamilyXml));
+            // UTF-8, the XML default, keeps non-ASCII characters in paths and parameters.
+            MemoryStream ms = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(createFamilyXml));
 
             var creator = new CPluginFamilyCreator(this.revitApp, uiDoc.Document, ms);
             familySymbol = creator.CreateFamily();

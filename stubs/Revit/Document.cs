@@ -241,7 +241,13 @@ namespace Autodesk.Revit.DB
             log.Clear();
         }
 
-        public void Dispose() => RollBack();
+        public bool IsValidObject { get; private set; } = true;
+
+        public void Dispose()
+        {
+            RollBack();
+            IsValidObject = false;
+        }
     }
 
     public class TransactionGroup : IDisposable
