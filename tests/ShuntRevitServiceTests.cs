@@ -43,6 +43,22 @@ namespace BelviLix.Plugins.Revit.Tests
         }
 
         [Fact]
+        public void UpdateShuntDataKeepsTheTemperaturesWhenTheStoredSystemsAreNotInTheLists()
+        {
+            var host = new Host();
+            Systems(host);
+            var systems = RevitSystemsService.GetHeatingCoolingSystems(host.Document);
+            var shunt = Shunt("SH-1", "SHUNT-A", new List<string> { "12345", "12346", "12347", "12348" }, "35");
+            shunt.PrimCircuit.TempSupply = "70";
+            shunt.PrimCircuit.TempReturn = "40";
+            shunt.SecCircuit.TempSupply = "55";
+
+            Service(host).UpdateShuntData(ref shunt, systems, systems);
+
+            Assert.Equal(("70", "40", "55", "35"), (shunt.PrimCircuit.TempSupply, shunt.PrimCircuit.TempReturn, shunt.SecCircuit.TempSupply, shunt.SecCircuit.TempReturn));
+        }
+
+        [Fact]
         public void UpdateShuntPressureReqSubtractsTheRequirementAndClampsAtZero()
         {
             var service = Service(new Host());
@@ -179,7 +195,32 @@ namespace BelviLix.Plugins.Revit.Tests
         }
 
         [Fact]
-        public void ReplaceShuntUnitWithoutTheAddOnReturnsFalseAndPlacesNothing()
+        public void ReplaceShuntUnitWithASingleSystemPerCircuitJoinsTheUnitToTheSupplySystems()
+        {
+            var host = new Host();
+            var ids = Systems(host);
+            var old = PlaceShunt(host, "SH-1", "SHUNT-A", new XYZ(10, 5, 0));
+            var updated = Shunt("SH-2", "SHUNT-B", ids, "0");
+            updated.PrimCircuit.SystemId2 = "0";
+            updated.SecCircuit.SystemId2 = null;
+            BelviLixAddOn.Load(host.UIApplication);
+            try
+            {
+                Assert.True(Service(host).ReplaceShuntUnit(new Models.Shunt.Shunt { Handle = old.UniqueId }, updated));
+            }
+            finally
+            {
+                BelviLixAddOn.Unload();
+            }
+
+            var unit = Assert.Single(host.All<FamilyInstance>());
+            Assert.Equal("SHUNT-B", unit.Symbol.Name);
+            var joined = unit.MEPModel.ConnectorManager.Connectors.Cast<Connector>().OrderBy(c => c.Id).Select(c => c.MEPSystem?.Id.ToString());
+            Assert.Equal(new[] { ids[0], null, ids[2], null }, joined);
+        }
+
+        [Fact]
+        public void ReplaceShuntUnitWithoutTheAddOnReturnsFalseKeepsTheOriginalAndPlacesNothing()
         {
             var host = new Host();
             var ids = Systems(host);
@@ -189,6 +230,7 @@ namespace BelviLix.Plugins.Revit.Tests
 
             Assert.False(Service(host).ReplaceShuntUnit(new Models.Shunt.Shunt { Handle = old.UniqueId }, updated));
 
+            Assert.NotNull(host.Document.GetElement(old.UniqueId));
             Assert.DoesNotContain(host.All<FamilyInstance>(), i => i.Symbol.Name == "SHUNT-B");
             Assert.DoesNotContain(host.All<Family>(), f => f.Name == "SH-2");
             Assert.False(File.Exists(updated.QpdFileName));

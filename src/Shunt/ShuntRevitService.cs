@@ -85,10 +85,9 @@ namespace BelviLix.Plugins.Revit.Shunt
             {
                 var viewName = BelviLixLoaded ? "BelviLix" : "Revit";
                 MessageBox.Show($"Cannot insert shunt unit to {viewName} project.{Environment.NewLine}{e.Message}", "Shunt unit insert operation", MessageBoxButton.OK, MessageBoxImage.Error);
+                return false;
             }
 
-            // Returns true even when insertion fails; the error reaches the user only through the
-            // message box.
             return true;
         }
 
@@ -139,17 +138,22 @@ namespace BelviLix.Plugins.Revit.Shunt
                     location = new RevitFamilyInstanceLocation(locPt, normalVectorDir, handVectorDir);
                 }
 
-                // The delete is committed in its own transaction, outside the transaction group
-                // used later for insertion, so a rollback of that group does not restore the
-                // original unit.
-                using (var transaction = new Transaction(revitDoc.Document, "Delete the original shunt instance"))
+                // The delete and the insertion share one transaction group, so a failed insertion
+                // rolls the delete back too and the original unit stays.
+                using (var replaceGroup = new TransactionGroup(revitDoc.Document, "Replace " + updatedShunt.ProductCode))
                 {
-                    transaction.Start();
-                    RevitUtils.DeleteFamilyInstance(revitDoc, originalShuntElement.Id);
-                    transaction.Commit();
+                    replaceGroup.Start();
+                    using (var transaction = new Transaction(revitDoc.Document, "Delete the original shunt instance"))
+                    {
+                        transaction.Start();
+                        RevitUtils.DeleteFamilyInstance(revitDoc, originalShuntElement.Id);
+                        transaction.Commit();
+                    }
+
+                    AddShuntToBelviLixProject(updatedShunt, location, level);
+                    replaceGroup.Commit();
                 }
 
-                AddShuntToBelviLixProject(updatedShunt, location, level);
                 return true;
             }
             catch (Exception)
@@ -166,7 +170,7 @@ namespace BelviLix.Plugins.Revit.Shunt
             if (primSystemIds.Count == 2)
             {
                 var primCircuit = ReadCircuitDataFromSystem<PrimaryCircuit>(supplySystems, returnSystems, primSystemIds);
-                if (primCircuit != null)
+                if (primCircuit.SystemId1 != null)
                 {
                     shunt.PrimCircuit.TempSupply = primCircuit.TempSupply;
                     shunt.PrimCircuit.TempReturn = primCircuit.TempReturn;
@@ -177,7 +181,7 @@ namespace BelviLix.Plugins.Revit.Shunt
             if (secondarySystemIds.Count == 2)
             {
                 var secCircuit = ReadCircuitDataFromSystem<SecondaryCircuit>(supplySystems, returnSystems, secondarySystemIds);
-                if (secCircuit != null)
+                if (secCircuit.SystemId1 != null)
                 {
                     shunt.SecCircuit.TempSupply = secCircuit.TempSupply;
                     if (double.TryParse(shunt.SecCircuit.TempReturn, NumberStyles.Float, CultureInfo.InvariantCulture, out var deltaT) &&
@@ -347,9 +351,7 @@ namespace BelviLix.Plugins.Revit.Shunt
                     catch (Exception)
                     {
                         MessageBox.Show("Selected element is not a supply or return pipe\r\nor element has no defined system.", caption, button, icon);
-                        // Leaving the loop keeps the Pressure of any pipe not yet read at its
-                        // initial value, and that value enters the difference below.
-                        break;
+                        return null;
                     }
                 }
             }
@@ -618,6 +620,10 @@ namespace BelviLix.Plugins.Revit.Shunt
                                 }
                             }
                         }
+                        else
+                        {
+                            throw new Exception("Family creation failed.");
+                        }
                     }
 
                     // Assimilate merges the inner transactions into a single undo step named after
@@ -631,9 +637,11 @@ namespace BelviLix.Plugins.Revit.Shunt
                         thread.Abort();
                     }
 
-                    // Any failure rolls back the whole group and is not rethrown, so callers see
-                    // no exception from here.
+                    // Any failure rolls back the whole group, deletes the temporary database and is
+                    // rethrown, so callers learn that the insertion failed.
                     transGroup.RollBack();
+                    qpdManager.DeleteDB(product.QpdFileName);
+                    throw;
                 }
             }
         }
@@ -702,6 +710,8 @@ namespace BelviLix.Plugins.Revit.Shunt
                     }
 
                     transGroup.RollBack();
+                    qpdManager.DeleteDB(product.QpdFileName);
+                    throw;
                 }
             }
         }
@@ -724,15 +734,15 @@ namespace BelviLix.Plugins.Revit.Shunt
         private void SetSystemsForShuntPrimary(Models.Shunt.Shunt product, List<Element> elements)
         {
             var collector = new FilteredElementCollector(revitDoc.Document).OfClass(typeof(PipingSystem));
-            // Single throws when no piping system, or more than one, has the stored id. Inside
-            // ProductToBelviLix this ends in a rollback of the group.
-            var primSupplySys = collector.Single(system => system.Id.IntegerValue == 
+            // A stored id that names no piping system, such as the "0" or null of a circuit with
+            // a single system, gives null, and that circuit's connectors stay unlinked.
+            var primSupplySys = collector.SingleOrDefault(system => system.Id.IntegerValue == 
                 Convert.ToInt32(product.PrimCircuit.SystemId1)) as PipingSystem;
-            var primReturnSys = collector.Single(system => system.Id.IntegerValue == 
+            var primReturnSys = collector.SingleOrDefault(system => system.Id.IntegerValue == 
                 Convert.ToInt32(product.PrimCircuit.SystemId2)) as PipingSystem;
-            var secSupplySys = collector.Single(system => system.Id.IntegerValue == 
+            var secSupplySys = collector.SingleOrDefault(system => system.Id.IntegerValue == 
                 Convert.ToInt32(product.SecCircuit.SystemId1)) as PipingSystem;
-            var secReturnSys = collector.Single(system => system.Id.IntegerValue == 
+            var secReturnSys = collector.SingleOrDefault(system => system.Id.IntegerValue == 
                 Convert.ToInt32(product.SecCircuit.SystemId2)) as PipingSystem;
 
             foreach (var element in elements)
@@ -788,7 +798,8 @@ namespace BelviLix.Plugins.Revit.Shunt
 
         /// <summary>
         /// Supply connectors set SystemId1 and return connectors set SystemId2. Those not marked
-        /// primary go to the secondary circuit.
+        /// primary go to the secondary circuit. A connector joined to no system leaves its id as
+        /// it is.
         /// </summary>
         private void GetSystemIdsForShunt(ref Models.Shunt.Shunt product, Element element)
         {
@@ -806,7 +817,7 @@ namespace BelviLix.Plugins.Revit.Shunt
                                 connector.ConnectorType == ConnectorType.Curve ||
                                 connector.ConnectorType == ConnectorType.Physical)
                             {
-                                if (connector.Domain == Domain.DomainPiping)
+                                if (connector.Domain == Domain.DomainPiping && connector.MEPSystem != null)
                                 {
                                     var connectorInfo = ConnectorInfo.Get(connector);
                                     if (connectorInfo != null)
