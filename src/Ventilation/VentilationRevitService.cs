@@ -67,8 +67,8 @@ namespace BelviLix.Plugins.Revit.Ventilation
                 // filled in here.
                 CreateTempDatabase(ref airDevice);
 
-                // A SizingMode above 2 is rejected here, after the database is built; the throw
-                // skips DeleteTempDatabase, so the temporary database is not deleted on this path.
+                // A SizingMode above 2 is rejected here, after the database is built; the finally
+                // below still deletes the temporary database on this path.
                 if (airDevice.SizingMode > 2)
                 {
                     throw new Exception("Database error.");
@@ -76,7 +76,10 @@ namespace BelviLix.Plugins.Revit.Ventilation
 
                 if (BelviLixLoaded)
                 {
-                    ProductToBelviLix(airDevice);
+                    if (!ProductToBelviLix(airDevice))
+                    {
+                        return null;
+                    }
                 }
                 else
                 {
@@ -86,7 +89,7 @@ namespace BelviLix.Plugins.Revit.Ventilation
                         var viewModel = new BelviLix.Plugins.UI.ViewModels.InsertProductsViewModel(new List<AirDevice> { airDevice }, systems, null, true);
                         var view = new BelviLix.Plugins.UI.Ventilation.InsertProductsView(viewModel);
                         // Only a dialog result of true inserts; closing or cancelling the dialog
-                        // falls through and still returns the selected product code as if placed.
+                        // places nothing and returns null.
                         if (view.ShowDialog() == true)
                         {
                             var success = new ProductToRevit(
@@ -100,6 +103,10 @@ namespace BelviLix.Plugins.Revit.Ventilation
                             {
                                 throw new Exception(errorReason);
                             }
+                        }
+                        else
+                        {
+                            return null;
                         }
                     }
                     else
@@ -127,9 +134,7 @@ namespace BelviLix.Plugins.Revit.Ventilation
                     }
                 }
 
-                // Reached only on success; any exception above skips deletion and the method
-                // returns null after showing the error.
-                DeleteTempDatabase(airDevice);
+                // Reached only on success; any exception above returns null after showing the error.
                 return airDevice.GetSelectedVariantProductCodeAll();
             }
             catch (Exception ex)
@@ -138,6 +143,10 @@ namespace BelviLix.Plugins.Revit.Ventilation
                 // access at the time of the error.
                 var product = BelviLixLoaded ? "BelviLix" : "Revit";
                 MessageBox.Show($"Cannot insert device to {product} project." + Environment.NewLine + ex.Message, "Air device insert operation", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            finally
+            {
+                DeleteTempDatabase(airDevice);
             }
 
             return null;
@@ -157,7 +166,11 @@ namespace BelviLix.Plugins.Revit.Ventilation
             revitUiDoc = revitUiDocument;
         }
 
-        private void ProductToBelviLix(AirDevice airDevice)
+        /// <summary>
+        /// Returns false when nothing counts as inserted: a user cancel in the add-on, or an error
+        /// during installation, which is shown here.
+        /// </summary>
+        private bool ProductToBelviLix(AirDevice airDevice)
         {
             var qpdSrvClassId = QPDManager.MagiQpdSrvClassId(airDevice.Class);
             var magiClient = MagiRevClient as IApiAccess;
@@ -182,10 +195,12 @@ namespace BelviLix.Plugins.Revit.Ventilation
                         // collect the elements the add-on places; it is unregistered in finally so
                         // it never outlives this call, even when installation fails.
                         updater.Register(revitUiDoc.Document, GetBuiltInCategory(airDevice.Class));
-                        // The result of this call is not used to stop the flow: a cancel still
-                        // proceeds to read collected elements, which may then be empty, leaving
-                        // the loops below with nothing to do.
-                        VerifyBelviLixApiResult(magiClient.Api.ProductManagement.StartProductInstallation(qpdSrvClassId, productGuid));
+                        // A cancel places nothing, so it stops the flow here.
+                        if (!VerifyBelviLixApiResult(magiClient.Api.ProductManagement.StartProductInstallation(qpdSrvClassId, productGuid)))
+                        {
+                            return false;
+                        }
+
                         var installedElements = updater.GetCollectedElements();
                         StoreProductElementData(airDevice, installedElements);
 
@@ -198,16 +213,21 @@ namespace BelviLix.Plugins.Revit.Ventilation
                             // box.
                             productToRevit.AddAdditionalParameters(((FamilyInstance)element).Symbol.Family, variant.AdditionalProperties, variant.AirFlow, variant.PressureDrop);
                         }
+
+                        return true;
                     }
                     catch (Exception e)
                     {
                         MessageBox.Show(e.Message);
+                        return false;
                     }
                     finally
                     {
                         updater.UnRegister();
                     }
                 }
+
+                return false;
             }
             else
             {
