@@ -90,7 +90,7 @@ namespace BelviLix.Plugins.Revit.Spaces
                 // type name matched a variant.
                 if (airDevice.ID != null && variant != null && variant.ID != null)
                 {
-                    var productInstance = CreateProductInstance(terminal, airDevice, variant);
+                    var productInstance = CreateProductInstance(terminal, airDevice, variant, mechanicalSpace);
                     if (spaceList[0].ProductInstances == null)
                     {
                         spaceList[0].ProductInstances = new List<ProductInstance>();
@@ -243,9 +243,12 @@ namespace BelviLix.Plugins.Revit.Spaces
                 catch (Exception exception)
                 {
                     MessageBox.Show(exception.Message);
-                    // The group is rolled back again here. This also covers errors raised before
-                    // any inner rollback.
-                    tGroup.RollBack();
+                    // The group is rolled back here unless an inner rollback has already ended it.
+                    // This covers errors raised before any inner rollback.
+                    if (tGroup.GetStatus() == TransactionStatus.Started)
+                    {
+                        tGroup.RollBack();
+                    }
                     PluginApplication.WriteLogComment(exception, "SpaceRevitService/PlaceAirDevice");
 
                     return string.Empty;
@@ -340,8 +343,8 @@ namespace BelviLix.Plugins.Revit.Spaces
                     // Delete returns every element it removed, including dependents.
                     ICollection<ElementId> deleted = uiDoc.Document.Delete(inst.Id);
 
-                    // Currently one type should always be deleted, so if there were other types one something went wrong
-                    if (deleted.Count == 1)
+                    // The device's dependents (a tag, for example) go with it, so the delete succeeded when the device is among the removed
+                    if (deleted.Contains(inst.Id))
                     {
                         trans.Commit();
                     }
@@ -376,11 +379,12 @@ namespace BelviLix.Plugins.Revit.Spaces
             var fi = element as FamilyInstance;
             try
             {
-                // Only HVAC connectors that are not outflow and belong to supply or return systems
-                // are considered. The first such connector's system gives the id.
+                // Only HVAC connectors that belong to supply or return systems and are not outflow,
+                // unless on return air (where extract and exhaust are placed with outflow), are
+                // considered. The first such connector's system gives the id.
                 var connector = fi?.MEPModel.ConnectorManager?.Connectors.Cast<Connector>().Where(conn =>
                             conn.Domain == Domain.DomainHvac &&
-                            conn.Direction != FlowDirectionType.Out &&
+                            (conn.Direction != FlowDirectionType.Out || conn.DuctSystemType == DuctSystemType.ReturnAir) &&
                             (conn.DuctSystemType == DuctSystemType.SupplyAir || conn.DuctSystemType == DuctSystemType.ReturnAir)).ToList()
                     .FirstOrDefault();
                 if (connector?.MEPSystem != null)
@@ -470,7 +474,7 @@ namespace BelviLix.Plugins.Revit.Spaces
             return returnElements;
         }
 
-        private AirDeviceInstance CreateProductInstance(Element element, AirDevice airDevice, AirDeviceVariant variant)
+        private AirDeviceInstance CreateProductInstance(Element element, AirDevice airDevice, AirDeviceVariant variant, Autodesk.Revit.DB.Mechanical.Space space)
         {
             var productInstance = new AirDeviceInstance
             {
@@ -483,10 +487,11 @@ namespace BelviLix.Plugins.Revit.Spaces
 
             XYZ origin = ((LocationPoint)element.Location).Point;
 
-            Level elementLevel = (Level)uiDoc.Document.GetElement(element.LevelId);
+            Level elementLevel = (Level)uiDoc.Document.GetElement(element.LevelId) ?? (Level)uiDoc.Document.GetElement(space.LevelId);
 
-            // The position is stored relative to the element's level, which mirrors placement on
-            // pluginSpace.Level. An element without a level would throw here.
+            // The position is stored relative to the element's level, or to the space's level for an
+            // element without one (as FetchContainingFamilyInstances measures it), which mirrors
+            // placement on pluginSpace.Level.
             origin = new XYZ(origin.X, origin.Y, origin.Z - elementLevel.Elevation);
 
             origin = origin.ConvertFeetToMillimeters();

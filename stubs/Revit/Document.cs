@@ -285,6 +285,8 @@ namespace Autodesk.Revit.DB
 
         public TransactionStatus Assimilate() => Commit();
 
+        public TransactionStatus GetStatus() => status;
+
         public TransactionStatus RollBack()
         {
             if (status != TransactionStatus.Started)
