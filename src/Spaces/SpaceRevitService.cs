@@ -343,7 +343,7 @@ namespace BelviLix.Plugins.Revit.Spaces
                     // Delete returns every element it removed, including dependents.
                     ICollection<ElementId> deleted = uiDoc.Document.Delete(inst.Id);
 
-                    // The device's dependents (a tag, for example) go with it, so the delete succeeded when the device is among the removed
+                    // The device's dependents (a tag, for example) go with it, so the delete succeeded when the device is among the removed elements
                     if (deleted.Contains(inst.Id))
                     {
                         trans.Commit();
