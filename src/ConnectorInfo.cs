@@ -12,9 +12,9 @@ namespace BelviLix.Plugins.Revit
         public static CConnectorInfo Get(Connector connector)
         {
 
-            // The owner is cast straight to FamilyInstance, so a connector on any other kind of
-            // element throws here rather than returning null.
-            var info = StaticUtils.familyConnectorData((connector.Owner as FamilyInstance).Symbol.Family);
+            // Only a FamilyInstance owner has a family; a connector on any other kind of element
+            // gives null.
+            var info = connector.Owner is FamilyInstance owner ? StaticUtils.familyConnectorData(owner.Symbol.Family) : null;
             if (info != null)
             {
                 foreach (var con in info.connectorInfoSet)

@@ -145,9 +145,9 @@ namespace BelviLix.Plugins.Revit
                     RenameRfa();
                     if (!CreateFamily(ref statusMsg))
                     {
-                        // The empty exception only sends control to the rollback below. The real
-                        // message has already been written to statusMsg.
-                        throw new Exception();
+                        // CreateFamily has already rolled the transaction back and written the
+                        // message to statusMsg, so the rollback below is not run again.
+                        return familySymbol;
                     }
                     transaction.Commit();
                 }
@@ -388,8 +388,8 @@ namespace BelviLix.Plugins.Revit
         /// <summary>
         /// Opens the family for editing, writes the visible extra properties as text parameters,
         /// sets the flow and pressure drop and wires them to the connectors. It then loads the
-        /// family back, replacing the one in the project. Any exception is swallowed, so the family
-        /// stays as it was and the caller is not told.
+        /// family back, replacing the one in the project. Any exception goes on to the caller, so a
+        /// failed edit is not reported as success.
         /// </summary>
         public void AddAdditionalParameters(Family family, List<KeyValueItem> additionalProperties, double airflow,
                                             double pressureDrop)
@@ -448,6 +448,7 @@ namespace BelviLix.Plugins.Revit
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
@@ -1060,7 +1061,7 @@ namespace BelviLix.Plugins.Revit
                     }
                     var additionalDeviceSymbol = extraDeviceFamily.LookupSymbol();
                     var additionalDeviceFamilyInstances = new List<FamilyInstance>();
-                    foreach (FamilyInstance instance in instances)
+                    foreach (FamilyInstance instance in instances ?? new List<Element>())
                     {
                         var assemblyIds = new List<ElementId>();
                         assemblyIds.Add(instance.Id);

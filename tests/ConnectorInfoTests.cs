@@ -32,5 +32,15 @@ namespace BelviLix.Plugins.Revit.Tests
             Assert.All(connectors.Where(c => c.Description.StartsWith("Primary")), c => Assert.Null(ConnectorInfo.Get(c)));
             Assert.All(connectors.Where(c => c.Description.StartsWith("Secondary")), c => Assert.Equal(c.Id, ConnectorInfo.Get(c).id));
         }
+
+        [Fact]
+        public void GetReturnsNullForAConnectorOfAPipe()
+        {
+            var host = new Host();
+            var system = host.PipingSystem(MEPSystemClassification.SupplyHydronic, "HS 1", 55);
+            var pipe = host.Change(() => Autodesk.Revit.DB.Plumbing.Pipe.Create(host.Document, system.Id, host.Level.Id, XYZ.Zero, new XYZ(10, 0, 0)));
+
+            Assert.All(pipe.ConnectorManager.Connectors.Cast<Connector>(), c => Assert.Null(ConnectorInfo.Get(c)));
+        }
     }
 }
