@@ -74,14 +74,14 @@ namespace BelviLix.Plugins.Revit.Hood
                     {
                         // Only the first symbol of the loaded family is used and resized.
                         familySymbol = family.Symbols()[0];
-                        CElementParameters paramsW1 = new CElementParameters(familySymbol);
+                        CElementParameters symbolParams = new CElementParameters(familySymbol);
 
                         // All three sizes must be written before commit; any failure throws, so
                         // the whole transaction is rolled back.
                         if (
-                            !paramsW1.setValue("Width", width, DisplayUnitType.DUT_MILLIMETERS) ||
-                            !paramsW1.setValue("Depth", depth, DisplayUnitType.DUT_MILLIMETERS) ||
-                            !paramsW1.setValue("Height", height, DisplayUnitType.DUT_MILLIMETERS)
+                            !symbolParams.setValue("Width", width, DisplayUnitType.DUT_MILLIMETERS) ||
+                            !symbolParams.setValue("Depth", depth, DisplayUnitType.DUT_MILLIMETERS) ||
+                            !symbolParams.setValue("Height", height, DisplayUnitType.DUT_MILLIMETERS)
                             )
                         {
                             throw new Exception();
@@ -153,8 +153,8 @@ namespace BelviLix.Plugins.Revit.Hood
                 {
                     if (curInstanceAsElement is FamilyInstance curInstance)
                     {
-                        CElementParameters paramsW1 = new CElementParameters(curInstance);
-                        if (!paramsW1.setValue(BuiltInParameter.INSTANCE_ELEVATION_PARAM, this.bottomOffset, DisplayUnitType.DUT_MILLIMETERS))
+                        CElementParameters instanceParams = new CElementParameters(curInstance);
+                        if (!instanceParams.setValue(BuiltInParameter.INSTANCE_ELEVATION_PARAM, this.bottomOffset, DisplayUnitType.DUT_MILLIMETERS))
                         {
                             throw new Exception();
                         }
@@ -174,19 +174,19 @@ namespace BelviLix.Plugins.Revit.Hood
         /// </summary>
         private List<Element> CreateFamilyInstances(ref string statusMsg)
         {
-            List<Element> elementIds = null;
+            List<Element> instances = null;
             try
             {
                 if (familySymbol != null)
                 {
-                    elementIds = new CInstanceCreator(
+                    instances = new CInstanceCreator(
                         app,
                         uiDoc,
                         familySymbol
                         ).placeInstances();
-                    if (elementIds != null && elementIds.Count > 0)
+                    if (instances != null && instances.Count > 0)
                     {
-                        SetInstanceParams(elementIds);
+                        SetInstanceParams(instances);
                     }
                 }
                 else
@@ -197,10 +197,10 @@ namespace BelviLix.Plugins.Revit.Hood
             catch (Exception)
             {
                 statusMsg = "Family instance creation failed.";
-                elementIds = null;
+                instances = null;
             }
 
-            return elementIds;
+            return instances;
 
         }
 

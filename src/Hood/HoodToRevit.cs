@@ -84,16 +84,16 @@ namespace BelviLix.Plugins.Revit.Hood
             elementId = null;
             categoryId = null;
 
-            using (TransactionGroup trans0 = new TransactionGroup(uiDoc.Document, "Insert " + rfaName))
+            using (TransactionGroup insertGroup = new TransactionGroup(uiDoc.Document, "Insert " + rfaName))
             {
-                trans0.Start();
+                insertGroup.Start();
                 try
                 {
                     if (CreateFamily(ref statusMsg))
                     {
-                        using (Transaction trans1 = new Transaction(uiDoc.Document, "Create family instance"))
+                        using (Transaction instanceTransaction = new Transaction(uiDoc.Document, "Create family instance"))
                         {
-                            trans1.Start();
+                            instanceTransaction.Start();
                             success = CreateFamilyInstance(ref statusMsg, location, level, out elementId, out categoryId);
                             // A failed instance creation rolls back the inner transaction and the group.
                             if (!success)
@@ -101,7 +101,7 @@ namespace BelviLix.Plugins.Revit.Hood
                                 throw new Exception(statusMsg);
                             }
 
-                            trans1.Commit();
+                            instanceTransaction.Commit();
                         }
                     }
                     else
@@ -110,12 +110,12 @@ namespace BelviLix.Plugins.Revit.Hood
                     }
 
                     // Merges the inner transactions into one undo step named after the family.
-                    trans0.Assimilate();
+                    insertGroup.Assimilate();
                 }
                 catch (Exception ex)
                 {
                     statusMsg = ex.Message;
-                    trans0.RollBack();
+                    insertGroup.RollBack();
                 }
             }
 
@@ -125,10 +125,10 @@ namespace BelviLix.Plugins.Revit.Hood
 
         private void SetInstanceParams(Element instance)
         {
-            var paramsW1 = new CElementParameters(instance);
+            var instanceParams = new CElementParameters(instance);
 
             if (
-                !paramsW1.setValue(BuiltInParameter.INSTANCE_ELEVATION_PARAM, topOffset, DisplayUnitType.DUT_MILLIMETERS)
+                !instanceParams.setValue(BuiltInParameter.INSTANCE_ELEVATION_PARAM, topOffset, DisplayUnitType.DUT_MILLIMETERS)
                 )
             {
                 throw new Exception();
