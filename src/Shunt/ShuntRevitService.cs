@@ -83,8 +83,8 @@ namespace BelviLix.Plugins.Revit.Shunt
             }
             catch (Exception e)
             {
-                var viewName = BelviLixLoaded ? "BelviLix" : "Revit";
-                MessageBox.Show($"Cannot insert shunt unit to {viewName} project.{Environment.NewLine}{e.Message}", "Shunt unit insert operation", MessageBoxButton.OK, MessageBoxImage.Error);
+                var insertTarget = BelviLixLoaded ? "BelviLix" : "Revit";
+                MessageBox.Show($"Cannot insert shunt unit to {insertTarget} project.{Environment.NewLine}{e.Message}", "Shunt unit insert operation", MessageBoxButton.OK, MessageBoxImage.Error);
                 return false;
             }
 
@@ -126,16 +126,16 @@ namespace BelviLix.Plugins.Revit.Shunt
                 var originalShuntElement = revitDoc.Document.GetElement(belviLixShunt.Handle);
                 // Level and placement are read before the delete below, because the element is
                 // gone afterwards.
-                var level = (revitDoc.Document.GetElement(originalShuntElement.LevelId) as Level);
+                var level = revitDoc.Document.GetElement(originalShuntElement.LevelId) as Level;
                 RevitFamilyInstanceLocation location = null;
                 if (originalShuntElement is FamilyInstance originalShuntFamilyInstance)
                 {
                     // Point, facing and hand orientation are kept so the replacement can be placed
                     // and rotated the same way.
                     var locPt = ((LocationPoint)originalShuntFamilyInstance.Location).Point;
-                    var normalVectorDir = originalShuntFamilyInstance.FacingOrientation;
+                    var facingVectorDir = originalShuntFamilyInstance.FacingOrientation;
                     var handVectorDir = originalShuntFamilyInstance.HandOrientation;
-                    location = new RevitFamilyInstanceLocation(locPt, normalVectorDir, handVectorDir);
+                    location = new RevitFamilyInstanceLocation(locPt, facingVectorDir, handVectorDir);
                 }
 
                 // The delete and the insertion share one transaction group, so a failed insertion
@@ -257,9 +257,7 @@ namespace BelviLix.Plugins.Revit.Shunt
                     {
                         if (connector.ConnectorType == ConnectorType.End && connector.MEPSystem != null)
                         {
-                            int systemTypeChecker = connector.MEPSystem.GetTypeId().IntegerValue;
-
-                            var pipingSystemType = (PipingSystemType)revitDoc.Document.GetElement(new ElementId(systemTypeChecker))!;
+                            var pipingSystemType = (PipingSystemType)revitDoc.Document.GetElement(connector.MEPSystem.GetTypeId())!;
                             // The fluid temperature of the piping system type is converted from
                             // internal units to degrees Celsius.
                             pipeSelection.Temperature = UnitUtils.ConvertFromInternalUnits(pipingSystemType.FluidTemperature, DisplayUnitType.DUT_CELSIUS);
@@ -426,7 +424,7 @@ namespace BelviLix.Plugins.Revit.Shunt
                 valueType == typeof(decimal))
             {
                 var doubleValue = 0.0;
-                if ((int)unitType == -2)
+                if (unitType == DisplayUnitType.DUT_UNDEFINED)
                 {
                     // The read without a unit is used when unitType is left at its default value.
                     elemParams.tryGetValue(paramName, ref doubleValue);
