@@ -40,11 +40,11 @@ namespace BelviLix.Plugins.Revit
         public const string DataConnectorDesc = "Data Connector Description";
 
         /// <summary>
-        /// A category given only by its number. HandleDpAndFlowParams and
-        /// AddDataConnectionDescriptionParam pass it to ElementIter.Elements and cast every result
-        /// to ConnectorElement, so it has to pick out only connector elements in a family document.
+        /// HandleDpAndFlowParams and AddDataConnectionDescriptionParam pass it to
+        /// ElementIter.Elements and cast every result to ConnectorElement, so it has to pick out
+        /// only connector elements in a family document.
         /// </summary>
-        private const BuiltInCategory ConnectorElementCategory = (BuiltInCategory)(-2007000);
+        private const BuiltInCategory ConnectorElementCategory = BuiltInCategory.OST_ConnectorElem;
 
         private string appName;
         private global::Autodesk.Revit.ApplicationServices.Application app;
@@ -179,7 +179,7 @@ namespace BelviLix.Plugins.Revit
                 transaction.Start();
                 // The progress form runs modally on its own thread so it keeps painting while the
                 // family is built on the API thread. It is ended with Thread.Abort.
-                var T = new Thread(() =>
+                var progressThread = new Thread(() =>
                 {
                     var progressBar = new PluginProgressBarForm();
                     progressBar.ShowDialog();
@@ -190,7 +190,7 @@ namespace BelviLix.Plugins.Revit
                     RenameRfa();
                     // RenameRfa runs before the family is created, because CreateFamily reads
                     // newRfaName as the family name.
-                    T.Start();
+                    progressThread.Start();
 
                     if (CreateFamily(ref statusMsg))
                     {
@@ -209,7 +209,7 @@ namespace BelviLix.Plugins.Revit
                         }
                         // The progress form is closed before placement, because placeInstances
                         // waits for the user to pick points.
-                        T.Abort();
+                        progressThread.Abort();
                         success = CreateFamilyInstance(ref statusMsg);
                     }
                     else
@@ -222,9 +222,9 @@ namespace BelviLix.Plugins.Revit
 
                 catch (Exception)
                 {
-                    if (T.IsAlive)
+                    if (progressThread.IsAlive)
                     {
-                        T.Abort();
+                        progressThread.Abort();
                     }
                     group.RollBack();
                 }
@@ -245,7 +245,7 @@ namespace BelviLix.Plugins.Revit
                 group.Start();
                 transaction = new Transaction(uiDoc.Document, "Create family");
                 transaction.Start();
-                var T = new Thread(() =>
+                var progressThread = new Thread(() =>
                 {
                     var progressBar = new PluginProgressBarForm();
                     progressBar.ShowDialog();
@@ -254,12 +254,12 @@ namespace BelviLix.Plugins.Revit
                 try
                 {
                     RenameRfa();
-                    T.Start();
+                    progressThread.Start();
 
                     if (CreateFamilyWithAllVariants(ref statusMsg))
                     {
                         transaction.Commit();
-                        T.Abort();
+                        progressThread.Abort();
                         success = CreateFamilyInstance(ref statusMsg);
                     }
                     else
@@ -271,9 +271,9 @@ namespace BelviLix.Plugins.Revit
 
                 catch (Exception)
                 {
-                    if (T.IsAlive)
+                    if (progressThread.IsAlive)
                     {
-                        T.Abort();
+                        progressThread.Abort();
                     }
 
                     group.RollBack();
@@ -297,7 +297,7 @@ namespace BelviLix.Plugins.Revit
                 group.Start();
                 transaction = new Transaction(uiDoc.Document, "Create family");
                 transaction.Start();
-                var T = new Thread(() =>
+                var progressThread = new Thread(() =>
                 {
                     var progressBar = new PluginProgressBarForm();
                     progressBar.ShowDialog();
@@ -307,12 +307,12 @@ namespace BelviLix.Plugins.Revit
                 {
                     RenameRfa();
                     Family extraDeviceFamily = null;
-                    T.Start();
+                    progressThread.Start();
 
                     if (CreateFamily(ref statusMsg))
                     {
                         transaction.Commit();
-                        T.Abort();
+                        progressThread.Abort();
 
                         // The connection node family is loaded in a transaction of its own, after
                         // the main family is committed. A failure here is thrown again so the
@@ -346,9 +346,9 @@ namespace BelviLix.Plugins.Revit
 
                 catch (Exception)
                 {
-                    if (T.IsAlive)
+                    if (progressThread.IsAlive)
                     {
-                        T.Abort();
+                        progressThread.Abort();
                     }
 
                     group.RollBack();
@@ -492,15 +492,14 @@ namespace BelviLix.Plugins.Revit
         public bool CreateFamily(ref string statusMsg)
         {
             var success = false;
-            // ProductID and VariantID are both set to the variant id.
-            var sourceQb = qpdMemoryStream;
 
-            var templatePath = $"{Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location)}\\{"FamilyTemplates"}";
+            var templatePath = $"{Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location)}\\FamilyTemplates";
 
             var creator = new CFamilyCreator(this.app, this.uiDoc.Document, templatePath);
+            // ProductID and VariantID are both set to the variant id.
             var productData = new CProductDataSettings()
             {
-                SourceQb = sourceQb,
+                SourceQb = qpdMemoryStream,
                 ProductID = variantId,
                 VariantID = variantId,
                 SizingMode = sizingMode,
@@ -568,7 +567,7 @@ namespace BelviLix.Plugins.Revit
         {
             var success = false;
 
-            var templatePath = $"{Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location)}\\{"FamilyTemplates"}";
+            var templatePath = $"{Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location)}\\FamilyTemplates";
 
             var creator = new CFamilyCreator(this.app, this.uiDoc.Document, templatePath);
             COperationResult result = null;
@@ -907,8 +906,8 @@ namespace BelviLix.Plugins.Revit
                     || connector.SystemClassification == MEPSystemClassification.Vent
                     || connector.SystemClassification == MEPSystemClassification.Sanitary)
                 {
-                    var fabricationPartSize = connector.get_Parameter(BuiltInParameter.RBS_CONDUIT_NOMINAL_DIAMETER_PARAM);
-                    familyDocument.FamilyManager.AssociateElementParameterToFamilyParameter(fabricationPartSize, dataConnectionDescriptionParam);
+                    var nominalDiameterParam = connector.get_Parameter(BuiltInParameter.RBS_CONDUIT_NOMINAL_DIAMETER_PARAM);
+                    familyDocument.FamilyManager.AssociateElementParameterToFamilyParameter(nominalDiameterParam, dataConnectionDescriptionParam);
                 }
             }
 
@@ -1038,7 +1037,7 @@ namespace BelviLix.Plugins.Revit
                     var selectedVariantIndex = mainDevice.GetSelectedVariantIndex();
                     var geometryModelParams = mainDevice.Variants[selectedVariantIndex].GeometryModelParams;
                     List<QPD.ConnectionPort> connectionPorts;
-                    var geometryGenerator = new BelviLixConnectionStub()
+                    var connectionStub = new BelviLixConnectionStub()
                     {
                     };
                     using (var dataStream = new MemoryStream(mainDevice.QModel))
@@ -1054,9 +1053,9 @@ namespace BelviLix.Plugins.Revit
                         if (connectionPort.ID > minId && connectionPort.ID < maxId)
                         {
                             // copy connection details to Stub object...
-                            geometryGenerator.Position = connectionPort.Position;
-                            geometryGenerator.Direction = connectionPort.Direction;
-                            geometryGenerator.Normal = connectionPort.Normal;
+                            connectionStub.Position = connectionPort.Position;
+                            connectionStub.Direction = connectionPort.Direction;
+                            connectionStub.Normal = connectionPort.Normal;
                         }
                     }
                     var additionalDeviceSymbol = extraDeviceFamily.LookupSymbol();
@@ -1074,15 +1073,15 @@ namespace BelviLix.Plugins.Revit
                             {
                                 var instanceLocationPoint = (instance.Location as LocationPoint).Point;
                                 var extraDeviceConnectionLocation = new XYZ(
-                                                                            UnitUtils.ConvertToInternalUnits(geometryGenerator
+                                                                            UnitUtils.ConvertToInternalUnits(connectionStub
                                                                                                              .Position.X,
                                                                                                              DisplayUnitType
                                                                                                                  .DUT_MILLIMETERS),
-                                                                            UnitUtils.ConvertToInternalUnits(geometryGenerator
+                                                                            UnitUtils.ConvertToInternalUnits(connectionStub
                                                                                                              .Position.Y,
                                                                                                              DisplayUnitType
                                                                                                                  .DUT_MILLIMETERS),
-                                                                            UnitUtils.ConvertToInternalUnits(geometryGenerator
+                                                                            UnitUtils.ConvertToInternalUnits(connectionStub
                                                                                                              .Position.Z,
                                                                                                              DisplayUnitType
                                                                                                                  .DUT_MILLIMETERS)
@@ -1117,7 +1116,7 @@ namespace BelviLix.Plugins.Revit
                                     // The node is first turned about Z so the port direction lines
                                     // up with -X. It is then turned about the instance's vertical
                                     // axis by the instance rotation.
-                                    var angle = geometryGenerator.Direction.ToXYZ().AngleTo(XYZ.BasisX * -1);
+                                    var angle = connectionStub.Direction.ToXYZ().AngleTo(XYZ.BasisX * -1);
                                     CInstanceCreator.rotateInstance(additionalDeviceInstance, XYZ.BasisZ, angle);
 
                                     var axis = Line.CreateUnbound(new XYZ(instanceLocationPoint.Point.X, instanceLocationPoint.Point.Y, instanceLocationPoint.Point.Z), XYZ.BasisZ);
@@ -1281,9 +1280,9 @@ namespace BelviLix.Plugins.Revit
                                 if (connector.MEPSystem != null        // Check for disconnected connectors.
                                     && connector.MEPSystem.UniqueId != string.Empty)
                                 {
-                                    (GetSystem(connector.MEPSystem.UniqueId)).Remove(connectorSet);
+                                    GetSystem(connector.MEPSystem.UniqueId).Remove(connectorSet);
                                 }
-                                ((MEPSystem)GetSystem(systemId)).Add(connectorSet);
+                                GetSystem(systemId).Add(connectorSet);
                             });
                 }
                 transaction.Commit();
@@ -1313,9 +1312,9 @@ namespace BelviLix.Plugins.Revit
                                 // connector untouched. A listed code whose heating or cooling
                                 // system on the variant is null throws, which ends the whole
                                 // transaction.
-                                var systemFound = connector.Description;
+                                var description = connector.Description;
                                 var systemId = string.Empty;
-                                switch (systemFound)
+                                switch (description)
                                 {
                                     case "331":
                                         systemId = climateBeamVariant.HeatingSystem.ID;
@@ -1337,7 +1336,7 @@ namespace BelviLix.Plugins.Revit
                                     if (connector.MEPSystem != null        // Check for disconnected connectors.
                                         && connector.MEPSystem.UniqueId != string.Empty)
                                     {
-                                        (GetMepSystem(connector.MEPSystem.Id.ToString())).Remove(connectorSet);
+                                        GetMepSystem(connector.MEPSystem.Id.ToString()).Remove(connectorSet);
                                     }
                                     // Single throws if no MEPSystem, or more than one, has this
                                     // id. That aborts the transaction, and CreateFamilyInstance
@@ -1406,7 +1405,7 @@ namespace BelviLix.Plugins.Revit
                         {
                             foreach (ElementId id in f.GetFamilySymbolIds())
                             {
-                                var param = new CElementParameters((uiDoc.Document.GetElement(id)));
+                                var param = new CElementParameters(uiDoc.Document.GetElement(id));
                                 var foundPartClassId = 0;
                                 // If the parameter is missing, foundPartClassId stays 0, so it
                                 // only matches when partClassId is also 0.
@@ -1443,7 +1442,7 @@ namespace BelviLix.Plugins.Revit
                 {
                     foreach (ElementId id in f.GetFamilySymbolIds())
                     {
-                        var param = new CElementParameters((uiDoc.Document.GetElement(id)));
+                        var param = new CElementParameters(uiDoc.Document.GetElement(id));
                         var foundPartClassId = 0;
                         param.tryGetValue(CParamId.EC_UNIV_COMP_TYPE, ref foundPartClassId);
                         if (foundPartClassId != partClassId)
