@@ -158,18 +158,17 @@ namespace BelviLix.Plugins.Revit.Spaces
                         variant.ProductCodes[variant.GetAirDeviceProductCodeAllIndex()].Value, productInstance.VariantId, airDevice.SizingMode, airDevice.Class, airDevice.QpdMemoryStream, 
                         (float)productInstance.Position.Z, productInstance is AirDeviceInstance ? (float)((AirDeviceInstance)productInstance).AirFlow : 0, productInstance.SystemId, airDevice);
 
-                    var tempFamMgr = string.Empty;
-                    FamilySymbol fSymbol = productToRevit.GetFamilySymbol(ref tempFamMgr);
+                    var statusMsg = string.Empty;
+                    FamilySymbol fSymbol = productToRevit.GetFamilySymbol(ref statusMsg);
 
                     productToRevit.AddAdditionalParameters(fSymbol.Family, productInstance.AdditionalProperties,
                         productInstance is AirDeviceInstance ? (float)((AirDeviceInstance)productInstance).AirFlow : 0, productInstance is AirDeviceInstance ? (float)((AirDeviceInstance)productInstance).PressureDrop : 0);
 
 
                     // Prepare for device instance creation
-                    XYZ placementPoint = new XYZ(productInstance.Position.X, productInstance.Position.Y, productInstance.Position.Z).ConvertMillimetersToFeet();
                     // The position is in millimetres in the model and converted to feet, which are
                     // internal units, before placement.
-                    XYZ placementLocation = new XYZ(placementPoint.X, placementPoint.Y, placementPoint.Z);
+                    XYZ placementPoint = new XYZ(productInstance.Position.X, productInstance.Position.Y, productInstance.Position.Z).ConvertMillimetersToFeet();
                     using (Transaction trans = new Transaction(uiDoc.Document))
                     {
                         trans.Start("Place the actual device");
@@ -184,7 +183,7 @@ namespace BelviLix.Plugins.Revit.Spaces
                         }
 
                         FamilyInstance fInstance = uiDoc.Document.Create.NewFamilyInstance(
-                            placementLocation, fSymbol, (Level)pluginSpace.Level, StructuralType.NonStructural);
+                            placementPoint, fSymbol, (Level)pluginSpace.Level, StructuralType.NonStructural);
 
                         if (fInstance == null)
                         {
@@ -257,8 +256,8 @@ namespace BelviLix.Plugins.Revit.Spaces
             // Single throws if no variant or more than one shares the ID. On success the product
             // code of the placed variant is returned. On error the method returned an empty string
             // earlier.
-            AirDeviceVariant variant2 = airDevice.Variants.Single(v => v.ID == productInstance.VariantId);
-            return variant2 == null ? null : variant2.GetAirDeviceProductCodeAll();
+            AirDeviceVariant placedVariant = airDevice.Variants.Single(v => v.ID == productInstance.VariantId);
+            return placedVariant == null ? null : placedVariant.GetAirDeviceProductCodeAll();
         }
 
         public override string UpdateDevice(AirDeviceInstance origInst, AirDeviceInstance newInst, AirDevice newDevice, VentilationService ventilationService)
@@ -407,26 +406,23 @@ namespace BelviLix.Plugins.Revit.Spaces
         /// </summary>
         private List<Element> FetchContainingFamilyInstances(Autodesk.Revit.DB.Mechanical.Space space)
         {
-            var dampersCat = BuiltInCategory.OST_DuctAccessory;
-            var terminalsCat = BuiltInCategory.OST_DuctTerminal;
-
             // The terminal and accessory lists are merged so that air terminals and dampers are
             // filtered against the space in one pass.
-            var telements = ElementIterGeneric.ElementsCollector<FamilyInstance>(uiDoc.Document).OfCategory(terminalsCat).ToElements() as List<Element>;
-            var delements = ElementIterGeneric.ElementsCollector<Autodesk.Revit.DB.FamilyInstance>(uiDoc.Document).OfCategory(dampersCat).ToElements() as List<Element>;
+            var terminalElements = ElementIterGeneric.ElementsCollector<FamilyInstance>(uiDoc.Document).OfCategory(BuiltInCategory.OST_DuctTerminal).ToElements() as List<Element>;
+            var damperElements = ElementIterGeneric.ElementsCollector<Autodesk.Revit.DB.FamilyInstance>(uiDoc.Document).OfCategory(BuiltInCategory.OST_DuctAccessory).ToElements() as List<Element>;
 
-            if (telements == null) telements = new List<Element>();
+            if (terminalElements == null) terminalElements = new List<Element>();
 
-            if (delements != null && delements.Count > 0)
+            if (damperElements != null && damperElements.Count > 0)
             {
                 // Dampers are appended after terminals, so terminals come first in the result.
-                telements?.AddRange(delements);
+                terminalElements?.AddRange(damperElements);
             }
 
             var returnElements = new List<Element>();
             var spaceLevel = (Level)uiDoc.Document.GetElement(space.LevelId);
 
-            foreach (var terminal in telements)
+            foreach (var terminal in terminalElements)
             {
                 LocationPoint locPoint = ((FamilyInstance)terminal).Location as LocationPoint;
 
