@@ -109,13 +109,13 @@ namespace BelviLix.Plugins.Revit
 
                         XYZ startPoint = ConvertFeetToMillimeters(curve.GetEndPoint(0));
                         XYZ endPoint = ConvertFeetToMillimeters(curve.GetEndPoint(1));
-                        var tmp = new SpaceCurve();
-                        tmp.StartPoint = startPoint.ToPoint3D();
-                        tmp.EndPoint = endPoint.ToPoint3D();
+                        var spaceCurve = new SpaceCurve();
+                        spaceCurve.StartPoint = startPoint.ToPoint3D();
+                        spaceCurve.EndPoint = endPoint.ToPoint3D();
                         // Each segment keeps only its two end points and is tagged as a line, so
                         // an arc becomes its chord.
-                        tmp.Type = "Line";
-                        space.Curves.Add(tmp);
+                        spaceCurve.Type = "Line";
+                        space.Curves.Add(spaceCurve);
                     }
                 }
 
@@ -165,8 +165,7 @@ namespace BelviLix.Plugins.Revit
             var x = UnitUtils.ConvertFromInternalUnits(point.X, DisplayUnitType.DUT_MILLIMETERS);
             var y = UnitUtils.ConvertFromInternalUnits(point.Y, DisplayUnitType.DUT_MILLIMETERS);
             var z = UnitUtils.ConvertFromInternalUnits(point.Z, DisplayUnitType.DUT_MILLIMETERS);
-            var p = new XYZ(x, y, z);
-            return p;
+            return new XYZ(x, y, z);
         }
 
         /// <summary>
@@ -180,8 +179,7 @@ namespace BelviLix.Plugins.Revit
             var x = UnitUtils.ConvertToInternalUnits(point.X, DisplayUnitType.DUT_MILLIMETERS);
             var y = UnitUtils.ConvertToInternalUnits(point.Y, DisplayUnitType.DUT_MILLIMETERS);
             var z = UnitUtils.ConvertToInternalUnits(point.Z, DisplayUnitType.DUT_MILLIMETERS);
-            var p = new XYZ(x, y, z);
-            return p;
+            return new XYZ(x, y, z);
         }
     }
 }
