@@ -77,26 +77,26 @@ namespace BelviLix.Plugins.Revit
                 double heatingTemperature = UnitUtils.ConvertFromInternalUnits(pipingSystemType.FluidTemperature, DisplayUnitType.DUT_CELSIUS);
                 // The value read from PIPE_PARAM__PNEUMATICS is converted from internal units as a
                 // density, kilograms per cubic metre.
-                double maximumFlowPressure = UnitUtils.ConvertFromInternalUnits(parameterManager.parameter(CCommonParameters.PIPE_PARAM__PNEUMATICS, pipingSystemType).asDouble(), DisplayUnitType.DUT_KILOGRAMS_PER_CUBIC_METER);
-                // Temperature and pressure are read once per system type and shared by every
+                double fluidDensity = UnitUtils.ConvertFromInternalUnits(parameterManager.parameter(CCommonParameters.PIPE_PARAM__PNEUMATICS, pipingSystemType).asDouble(), DisplayUnitType.DUT_KILOGRAMS_PER_CUBIC_METER);
+                // Temperature and density are read once per system type and shared by every
                 // piping system of that type.
                 var systems = ElementIter.PipingSystems(document, pipingSystemType.Id);
                 foreach (PipingSystem pipingSystem in systems)
                 {
-                    projectSystems.Add(new BelviLixProjectSystem(pipingSystem.Id.ToString(), pipingSystem.Name, MagiDefines.EWA_SystemType.HeatingSupplySystem, string.Empty, Utils.PipeSystemType.Heating, heatingTemperature, 0, maximumFlowPressure));
+                    projectSystems.Add(new BelviLixProjectSystem(pipingSystem.Id.ToString(), pipingSystem.Name, MagiDefines.EWA_SystemType.HeatingSupplySystem, string.Empty, Utils.PipeSystemType.Heating, heatingTemperature, 0, fluidDensity));
                 }
             }
 
             foreach (PipingSystemType pipingSystemType in coolingSystemType)
             {
                 double coolingTemperature = UnitUtils.ConvertFromInternalUnits(pipingSystemType.FluidTemperature, DisplayUnitType.DUT_CELSIUS);
-                double maximumFlowPressure = UnitUtils.ConvertFromInternalUnits(parameterManager.parameter(CCommonParameters.PIPE_PARAM__PNEUMATICS, pipingSystemType).asDouble(), DisplayUnitType.DUT_KILOGRAMS_PER_CUBIC_METER);
+                double fluidDensity = UnitUtils.ConvertFromInternalUnits(parameterManager.parameter(CCommonParameters.PIPE_PARAM__PNEUMATICS, pipingSystemType).asDouble(), DisplayUnitType.DUT_KILOGRAMS_PER_CUBIC_METER);
                 var systems = ElementIter.PipingSystems(document, pipingSystemType.Id);
                 foreach (PipingSystem pipingSystem in systems)
                 {
                     // Cooling systems are also passed PipeSystemType.Heating; only the EWA system
                     // type tells them apart from heating.
-                    projectSystems.Add(new BelviLixProjectSystem(pipingSystem.Id.ToString(), pipingSystem.Name, MagiDefines.EWA_SystemType.CoolingSupplySystem, string.Empty, Utils.PipeSystemType.Heating, coolingTemperature, 0, maximumFlowPressure));
+                    projectSystems.Add(new BelviLixProjectSystem(pipingSystem.Id.ToString(), pipingSystem.Name, MagiDefines.EWA_SystemType.CoolingSupplySystem, string.Empty, Utils.PipeSystemType.Heating, coolingTemperature, 0, fluidDensity));
                 }
             }
 
