@@ -45,8 +45,7 @@ namespace BelviLix.Plugins.Revit.Ventilation
             {
                 // Access is re-queried on every read, so the insert path and the error message can
                 // disagree if access changes in between.
-                var mcAccess = McRevApiClient.ApiAccessGranted;
-                if (mcAccess)
+                if (McRevApiClient.ApiAccessGranted)
                 {
                     return true;
                 }
@@ -247,7 +246,7 @@ namespace BelviLix.Plugins.Revit.Ventilation
 
             // A null DatabaseExistent is treated the same as false, so records are created from
             // the device data rather than copied.
-            if (airDevice.DatabaseExistent == null || (bool)airDevice.DatabaseExistent == false)
+            if (airDevice.DatabaseExistent == null || airDevice.DatabaseExistent == false)
             {
                 qpdManager.CreateAirDeviceRecords(airDevice);
             }
